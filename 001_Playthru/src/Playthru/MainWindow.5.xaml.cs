@@ -1,0 +1,560 @@
+using Microsoft.Graphics.Canvas.UI.Xaml;
+using Microsoft.UI.Xaml;
+using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Media;
+using Microsoft.UI.Xaml.Media.Animation;
+
+namespace Playthru
+{
+    public sealed partial class MainWindow : Microsoft.UI.Xaml.Window
+    {
+        private const int DiagnosticsToggleCount = 15;
+
+        private Grid RootGrid;
+        private MenuFlyout ContextMenu;
+        private Storyboard StartupFadeOut;
+        private Storyboard MenuShowStoryboard;
+        private ToggleMenuFlyoutItem StatsMenuItem;
+        private ToggleMenuFlyoutItem NativePreviewMenuItem;
+        private CanvasSwapChainPanel FeedPanel;
+        private Border StatsOverlay;
+        private Grid StartupOverlay;
+        private Grid MenuOverlay;
+        private Grid SettingsOverlay;
+        private Border UpdateBanner;
+        private FontIcon UpdateBannerIcon;
+        private TextBlock UpdateBannerText;
+        private StackPanel UpdateBannerDots;
+        private Button UpdateDownloadButton;
+        private Button UpdateLaterButton;
+        private MediaPlayerElement SettingsBackdropLoop;
+        private Border SettingsCard;
+        private Canvas SettingsMatrixLayer;
+        private ScrollViewer SettingsScroll;
+        private TextBlock SettingsTitleText;
+        private Border UpdatedNoticePanel;
+        private StackPanel VideoTabPanel;
+        private StackPanel QualityTabPanel;
+        private StackPanel AudioTabPanel;
+        private CheckBox SkipStartupIntroCheck;
+        private CheckBox HideMenuOnAutoStartCheck;
+        private CheckBox DiscordPresenceCheck;
+        private Button SettingsDoneButton;
+        private Slider VolumeSlider;
+        private Slider NoiseReductionSlider;
+        private Slider SharpenSlider;
+        private ComboBox AntiAliasingCombo;
+        private TextBlock AntiAliasingStatusText;
+        private Slider SmaaStrengthSlider;
+        private Slider GradeBlueSlider;
+        private Slider GradeGreenSlider;
+        private Slider GradeRedSlider;
+        private Slider GradeSaturationSlider;
+        private Slider GradeTintSlider;
+        private Slider GradeTemperatureSlider;
+        private Slider GradeHighlightsSlider;
+        private Slider GradeMidtonesSlider;
+        private Slider GradeShadowsSlider;
+        private TextBox PresetNameBox;
+        private ComboBox PresetCombo;
+        private TextBlock PresetStatusText;
+        private Slider SaturationSlider;
+        private Slider VibranceSlider;
+        private Slider ContrastSlider;
+        private ComboBox ColorRangeCombo;
+        private ComboBox ColorMatrixCombo;
+        private Slider BlurSpreadSlider;
+        private Slider DarkenSlider;
+        private Button VideoTabButton;
+        private Button QualityTabButton;
+        private Button AudioTabButton;
+        private TextBlock UpdatedNoticeText;
+        private Border MenuCard;
+        private TranslateTransform MenuCardTransform;
+        private Grid StepHost;
+        private Button BackButton;
+        private Button NextButton;
+        private CheckBox WizardSkipStartupIntroCheck;
+        private CheckBox WizardHideMenuOnAutoStartCheck;
+        private CheckBox WizardDiscordPresenceCheck;
+        private StackPanel Step1Panel;
+        private StackPanel Step2Panel;
+        private StackPanel Step3Panel;
+        private TextBlock AudioOutputStatusText;
+        private ComboBox MenuAudioOutputCombo;
+        private Button TestAudioOutputButton;
+        private TextBlock AudioInputStatusText;
+        private ComboBox MenuAudioInputCombo;
+        private Button TestAudioInputButton;
+        private TextBlock VideoStatusText;
+        private Border TestPreviewFrame;
+        private Image TestPreviewImage;
+        private ComboBox MenuVideoCombo;
+        private Button TestVideoButton;
+        private TextBlock MenuTitleText;
+        private TextBlock StepCountText;
+        private TextBlock StepSubtitleText;
+        private FontIcon StepIcon;
+        private TextBlock StepTitleText;
+        private Border StepBadge1;
+        private TextBlock StepLabel1;
+        private TextBlock StepBadgeText1;
+        private Border StepBadge2;
+        private TextBlock StepLabel2;
+        private TextBlock StepBadgeText2;
+        private Border StepBadge3;
+        private TextBlock StepLabel3;
+        private TextBlock StepBadgeText3;
+        private Image MenuBackgroundStill;
+        private MediaPlayerElement MenuBackgroundLoop;
+        private CanvasControl StartupCanvas;
+        private TextBlock StatsText;
+
+        /// <summary>
+        /// Children of RootGrid share one cell and later children draw on top: the feed is at the
+        /// bottom, then stats, startup, menu, settings, and the update banner above everything.
+        /// Reordering the Add calls changes which overlay covers which.
+        /// </summary>
+        private void InitializeComponent()
+        {
+            RootGrid = new Grid();
+
+            StartupFadeOut = new Storyboard();
+            StartupFadeOut.Completed += StartupFadeOut_Completed;
+            MenuShowStoryboard = new Storyboard();
+
+            BuildContextMenu();
+
+            FeedPanel = new CanvasSwapChainPanel();
+            FeedPanel.DoubleTapped += BlurCanvas_DoubleTapped;
+            FeedPanel.RightTapped += BlurCanvas_RightTapped;
+
+            StatsText = new TextBlock();
+            StatsOverlay = new Border { Child = StatsText };
+
+            StartupCanvas = new CanvasControl();
+            StartupCanvas.Draw += StartupCanvas_Draw;
+            StartupOverlay = new Grid();
+            StartupOverlay.Children.Add(StartupCanvas);
+
+            BuildMenuOverlay();
+            BuildSettingsOverlay();
+            BuildUpdateBanner();
+
+            RootGrid.Children.Add(FeedPanel);
+            RootGrid.Children.Add(StatsOverlay);
+            RootGrid.Children.Add(StartupOverlay);
+            RootGrid.Children.Add(MenuOverlay);
+            RootGrid.Children.Add(SettingsOverlay);
+            RootGrid.Children.Add(UpdateBanner);
+
+            Content = RootGrid;
+        }
+
+        /// <summary>
+        /// Builds the right-click menu. The eight fixed items come first, so the diagnostics
+        /// toggles start at Items index 8. Inserting a fixed item shifts every toggle's index.
+        /// </summary>
+        private void BuildContextMenu()
+        {
+            ContextMenu = new MenuFlyout();
+
+            var settingsItem = new MenuFlyoutItem();
+            settingsItem.Click += SettingsMenuItem_Click;
+            ContextMenu.Items.Add(settingsItem);
+
+            var returnToMenuItem = new MenuFlyoutItem();
+            returnToMenuItem.Click += ReturnToMenuItem_Click;
+            ContextMenu.Items.Add(returnToMenuItem);
+
+            // Stats and native preview are toggle items, so their checked state flips on click
+            // before the Click handler runs.
+            StatsMenuItem = new ToggleMenuFlyoutItem();
+            StatsMenuItem.Click += StatsMenuItem_Click;
+            ContextMenu.Items.Add(StatsMenuItem);
+
+            NativePreviewMenuItem = new ToggleMenuFlyoutItem();
+            NativePreviewMenuItem.Click += NativePreviewMenuItem_Click;
+            ContextMenu.Items.Add(NativePreviewMenuItem);
+
+            var checkForUpdatesItem = new MenuFlyoutItem();
+            checkForUpdatesItem.Click += CheckForUpdatesMenuItem_Click;
+            ContextMenu.Items.Add(checkForUpdatesItem);
+
+            var resetSettingsItem = new MenuFlyoutItem();
+            resetSettingsItem.Click += ResetSettingsMenuItem_Click;
+            ContextMenu.Items.Add(resetSettingsItem);
+
+            var copyDiagnosticsItem = new MenuFlyoutItem();
+            copyDiagnosticsItem.Click += CopyDiagnosticsMenuItem_Click;
+            ContextMenu.Items.Add(copyDiagnosticsItem);
+
+            var forceCrashItem = new MenuFlyoutItem();
+            forceCrashItem.Click += ForceCrashMenuItem_Click;
+            ContextMenu.Items.Add(forceCrashItem);
+
+            // Diagnostics toggles live in the app menu flyout; each fires the same handler.
+            for (int i = 0; i < DiagnosticsToggleCount; i++)
+            {
+                var diagToggle = new ToggleMenuFlyoutItem();
+                diagToggle.Click += DiagToggle_Click;
+                ContextMenu.Items.Add(diagToggle);
+            }
+        }
+
+        /// <summary>
+        /// Builds the three-step setup wizard shown over the feed. Step controls are fields so the
+        /// wizard code can update badges, titles and the current panel.
+        /// </summary>
+        private void BuildMenuOverlay()
+        {
+            MenuOverlay = new Grid();
+            MenuOverlay.Tapped += MenuOverlay_Tapped;
+
+            MenuBackgroundStill = new Image();
+            MenuBackgroundLoop = new MediaPlayerElement();
+
+            StepBadgeText1 = new TextBlock();
+            // Each badge Border owns its TextBlock. An element can have only one parent, so these
+            // cannot be reused elsewhere.
+            StepBadge1 = new Border { Child = StepBadgeText1 };
+            StepLabel1 = new TextBlock();
+            StepBadgeText2 = new TextBlock();
+            StepBadge2 = new Border { Child = StepBadgeText2 };
+            StepLabel2 = new TextBlock();
+            StepBadgeText3 = new TextBlock();
+            StepBadge3 = new Border { Child = StepBadgeText3 };
+            StepLabel3 = new TextBlock();
+
+            MenuTitleText = new TextBlock();
+            StepIcon = new FontIcon();
+            StepTitleText = new TextBlock();
+            StepSubtitleText = new TextBlock();
+            StepCountText = new TextBlock();
+
+            // Step 1: video device.
+            VideoStatusText = new TextBlock();
+            TestPreviewImage = new Image();
+            TestPreviewFrame = new Border { Child = TestPreviewImage };
+            MenuVideoCombo = new ComboBox();
+            MenuVideoCombo.SelectionChanged += MenuVideoCombo_SelectionChanged;
+            TestVideoButton = new Button();
+            TestVideoButton.Click += TestVideoButton_Click;
+            // Column adds children in argument order, which is also their top-to-bottom order on
+            // screen.
+            Step1Panel = Column(VideoStatusText, TestPreviewFrame, MenuVideoCombo, TestVideoButton);
+
+            // Step 2: audio devices.
+            AudioOutputStatusText = new TextBlock();
+            MenuAudioOutputCombo = new ComboBox();
+            MenuAudioOutputCombo.SelectionChanged += MenuAudioOutputCombo_SelectionChanged;
+            TestAudioOutputButton = new Button();
+            TestAudioOutputButton.Click += TestAudioOutputButton_Click;
+            AudioInputStatusText = new TextBlock();
+            MenuAudioInputCombo = new ComboBox();
+            MenuAudioInputCombo.SelectionChanged += MenuAudioInputCombo_SelectionChanged;
+            TestAudioInputButton = new Button();
+            TestAudioInputButton.Click += TestAudioInputButton_Click;
+            Step2Panel = Column(
+                AudioOutputStatusText, MenuAudioOutputCombo, TestAudioOutputButton,
+                AudioInputStatusText, MenuAudioInputCombo, TestAudioInputButton);
+
+            // Step 3: startup options.
+            WizardSkipStartupIntroCheck = new CheckBox();
+            // Checked and Unchecked both go to one handler. It also runs when IsChecked is set
+            // from code, such as when syncing the two copies.
+            WizardSkipStartupIntroCheck.Checked += SkipStartupIntroCheck_Changed;
+            WizardSkipStartupIntroCheck.Unchecked += SkipStartupIntroCheck_Changed;
+            WizardHideMenuOnAutoStartCheck = new CheckBox();
+            WizardHideMenuOnAutoStartCheck.Checked += HideMenuOnAutoStartCheck_Changed;
+            WizardHideMenuOnAutoStartCheck.Unchecked += HideMenuOnAutoStartCheck_Changed;
+            WizardDiscordPresenceCheck = new CheckBox();
+            WizardDiscordPresenceCheck.Checked += DiscordPresenceCheck_Changed;
+            WizardDiscordPresenceCheck.Unchecked += DiscordPresenceCheck_Changed;
+            Step3Panel = Column(WizardSkipStartupIntroCheck, WizardHideMenuOnAutoStartCheck, WizardDiscordPresenceCheck);
+
+            // All three step panels are placed in the same Grid cell and overlap, with Step3Panel
+            // drawn on top. Only one step reads cleanly if the others are hidden.
+            StepHost = new Grid();
+            StepHost.Children.Add(Step1Panel);
+            StepHost.Children.Add(Step2Panel);
+            StepHost.Children.Add(Step3Panel);
+
+            BackButton = new Button();
+            BackButton.Click += BackButton_Click;
+            NextButton = new Button();
+            NextButton.Click += NextButton_Click;
+
+            // A RenderTransform moves the card without changing layout, so sliding it in or out
+            // does not reflow the overlay.
+            MenuCardTransform = new TranslateTransform();
+            MenuCard = new Border
+            {
+                RenderTransform = MenuCardTransform,
+                Child = Column(
+                    MenuTitleText,
+                    Row(StepBadge1, StepLabel1, StepBadge2, StepLabel2, StepBadge3, StepLabel3),
+                    StepIcon,
+                    StepTitleText,
+                    StepSubtitleText,
+                    StepCountText,
+                    StepHost,
+                    Row(BackButton, NextButton))
+            };
+            // The card has its own Tapped handler while MenuOverlay also handles Tapped. Taps on
+            // the card bubble up to the overlay unless marked handled.
+            MenuCard.Tapped += MenuCard_Tapped;
+
+            // The still image is behind the looping video, and the card is in front of both.
+            MenuOverlay.Children.Add(MenuBackgroundStill);
+            MenuOverlay.Children.Add(MenuBackgroundLoop);
+            MenuOverlay.Children.Add(MenuCard);
+        }
+
+        /// <summary>
+        /// Builds the settings panel. All three tab panels are stacked in one scroll column, so
+        /// switching tabs depends on the tab handlers changing visibility.
+        /// </summary>
+        private void BuildSettingsOverlay()
+        {
+            SettingsOverlay = new Grid();
+            SettingsOverlay.Tapped += SettingsOverlay_Tapped;
+
+            SettingsBackdropLoop = new MediaPlayerElement();
+
+            SettingsMatrixLayer = new Canvas();
+            // SizeChanged fires after layout gives the canvas a size, which is the first point its
+            // width and height are non-zero.
+            SettingsMatrixLayer.SizeChanged += SettingsMatrixLayer_SizeChanged;
+
+            SettingsTitleText = new TextBlock();
+            UpdatedNoticeText = new TextBlock();
+            UpdatedNoticePanel = new Border { Child = UpdatedNoticeText };
+
+            VideoTabButton = new Button();
+            VideoTabButton.Click += VideoTabButton_Click;
+            QualityTabButton = new Button();
+            QualityTabButton.Click += QualityTabButton_Click;
+            AudioTabButton = new Button();
+            AudioTabButton.Click += AudioTabButton_Click;
+
+            // These must run before SettingsScroll below, which places VideoTabPanel,
+            // QualityTabPanel and AudioTabPanel.
+            BuildVideoTab();
+            BuildQualityTab();
+            BuildAudioTab();
+
+            SkipStartupIntroCheck = new CheckBox();
+            SkipStartupIntroCheck.Checked += SkipStartupIntroCheck_Changed;
+            SkipStartupIntroCheck.Unchecked += SkipStartupIntroCheck_Changed;
+            HideMenuOnAutoStartCheck = new CheckBox();
+            HideMenuOnAutoStartCheck.Checked += HideMenuOnAutoStartCheck_Changed;
+            HideMenuOnAutoStartCheck.Unchecked += HideMenuOnAutoStartCheck_Changed;
+            DiscordPresenceCheck = new CheckBox();
+            DiscordPresenceCheck.Checked += DiscordPresenceCheck_Changed;
+            DiscordPresenceCheck.Unchecked += DiscordPresenceCheck_Changed;
+
+            SettingsDoneButton = new Button();
+            SettingsDoneButton.Click += SettingsDoneButton_Click;
+
+            SettingsScroll = new ScrollViewer
+            {
+                Content = Column(
+                    VideoTabPanel,
+                    QualityTabPanel,
+                    AudioTabPanel,
+                    SkipStartupIntroCheck,
+                    HideMenuOnAutoStartCheck,
+                    DiscordPresenceCheck)
+            };
+
+            var cardContent = new Grid();
+            // The matrix canvas is added first in the same Grid cell, so it sits behind the title,
+            // tabs and scroll content.
+            cardContent.Children.Add(SettingsMatrixLayer);
+            cardContent.Children.Add(Column(
+                SettingsTitleText,
+                UpdatedNoticePanel,
+                Row(VideoTabButton, QualityTabButton, AudioTabButton),
+                SettingsScroll,
+                SettingsDoneButton));
+
+            SettingsCard = new Border { Child = cardContent };
+            // This mirrors the menu card: the card and the overlay behind it each handle Tapped,
+            // and card taps also bubble to SettingsOverlay.
+            SettingsCard.Tapped += SettingsCard_Tapped;
+
+            SettingsOverlay.Children.Add(SettingsBackdropLoop);
+            SettingsOverlay.Children.Add(SettingsCard);
+        }
+
+        private void BuildVideoTab()
+        {
+            PresetNameBox = new TextBox();
+            PresetCombo = new ComboBox();
+            PresetCombo.SelectionChanged += PresetCombo_SelectionChanged;
+            PresetStatusText = new TextBlock();
+
+            // The save and delete buttons are locals. Only their Click handlers refer to them
+            // after construction.
+            var presetSaveButton = new Button();
+            presetSaveButton.Click += PresetSaveButton_Click;
+            var presetDeleteButton = new Button();
+            presetDeleteButton.Click += PresetDeleteButton_Click;
+
+            SaturationSlider = new Slider();
+            SaturationSlider.ValueChanged += SaturationSlider_ValueChanged;
+            VibranceSlider = new Slider();
+            VibranceSlider.ValueChanged += VibranceSlider_ValueChanged;
+            ContrastSlider = new Slider();
+            ContrastSlider.ValueChanged += ContrastSlider_ValueChanged;
+            ColorRangeCombo = new ComboBox();
+            ColorRangeCombo.SelectionChanged += ColorRangeCombo_SelectionChanged;
+            ColorMatrixCombo = new ComboBox();
+            ColorMatrixCombo.SelectionChanged += ColorMatrixCombo_SelectionChanged;
+            BlurSpreadSlider = new Slider();
+            BlurSpreadSlider.ValueChanged += BlurSpreadSlider_ValueChanged;
+            DarkenSlider = new Slider();
+            DarkenSlider.ValueChanged += DarkenSlider_ValueChanged;
+
+            GradeShadowsSlider = new Slider();
+            GradeShadowsSlider.ValueChanged += GradeShadowsSlider_ValueChanged;
+            GradeMidtonesSlider = new Slider();
+            GradeMidtonesSlider.ValueChanged += GradeMidtonesSlider_ValueChanged;
+            GradeHighlightsSlider = new Slider();
+            GradeHighlightsSlider.ValueChanged += GradeHighlightsSlider_ValueChanged;
+            GradeTemperatureSlider = new Slider();
+            GradeTemperatureSlider.ValueChanged += GradeTemperatureSlider_ValueChanged;
+            GradeTintSlider = new Slider();
+            GradeTintSlider.ValueChanged += GradeTintSlider_ValueChanged;
+            GradeSaturationSlider = new Slider();
+            GradeSaturationSlider.ValueChanged += GradeSaturationSlider_ValueChanged;
+            GradeRedSlider = new Slider();
+            GradeRedSlider.ValueChanged += GradeRedSlider_ValueChanged;
+            GradeGreenSlider = new Slider();
+            GradeGreenSlider.ValueChanged += GradeGreenSlider_ValueChanged;
+            GradeBlueSlider = new Slider();
+            GradeBlueSlider.ValueChanged += GradeBlueSlider_ValueChanged;
+
+            var gradeResetAllButton = new Button();
+            gradeResetAllButton.Click += GradeResetAll_Click;
+
+            // Grade sliders are wrapped by GradeRow, so their parent is a two-column Grid rather
+            // than this column.
+            VideoTabPanel = Column(
+                PresetNameBox,
+                PresetCombo,
+                PresetStatusText,
+                Row(presetSaveButton, presetDeleteButton),
+                SaturationSlider,
+                VibranceSlider,
+                ContrastSlider,
+                ColorRangeCombo,
+                ColorMatrixCombo,
+                BlurSpreadSlider,
+                DarkenSlider,
+                GradeRow(GradeShadowsSlider),
+                GradeRow(GradeMidtonesSlider),
+                GradeRow(GradeHighlightsSlider),
+                GradeRow(GradeTemperatureSlider),
+                GradeRow(GradeTintSlider),
+                GradeRow(GradeSaturationSlider),
+                GradeRow(GradeRedSlider),
+                GradeRow(GradeGreenSlider),
+                GradeRow(GradeBlueSlider),
+                gradeResetAllButton);
+        }
+
+        private void BuildQualityTab()
+        {
+            SharpenSlider = new Slider();
+            SharpenSlider.ValueChanged += SharpenSlider_ValueChanged;
+            AntiAliasingCombo = new ComboBox();
+            AntiAliasingCombo.SelectionChanged += AntiAliasingCombo_SelectionChanged;
+            AntiAliasingStatusText = new TextBlock();
+            SmaaStrengthSlider = new Slider();
+            SmaaStrengthSlider.ValueChanged += SmaaStrengthSlider_ValueChanged;
+            NoiseReductionSlider = new Slider();
+            NoiseReductionSlider.ValueChanged += NoiseReductionSlider_ValueChanged;
+
+            QualityTabPanel = Column(
+                SharpenSlider,
+                AntiAliasingCombo,
+                AntiAliasingStatusText,
+                SmaaStrengthSlider,
+                NoiseReductionSlider);
+        }
+
+        private void BuildAudioTab()
+        {
+            VolumeSlider = new Slider();
+            VolumeSlider.ValueChanged += VolumeSlider_ValueChanged;
+
+            AudioTabPanel = Column(VolumeSlider);
+        }
+
+        private void BuildUpdateBanner()
+        {
+            UpdateBannerIcon = new FontIcon();
+            UpdateBannerText = new TextBlock();
+            UpdateBannerDots = new StackPanel { Orientation = Orientation.Horizontal };
+            UpdateDownloadButton = new Button();
+            UpdateDownloadButton.Click += UpdateDownloadButton_Click;
+            UpdateLaterButton = new Button();
+            UpdateLaterButton.Click += UpdateLaterButton_Click;
+
+            UpdateBanner = new Border
+            {
+                Child = Row(UpdateBannerIcon, UpdateBannerText, UpdateBannerDots, UpdateDownloadButton, UpdateLaterButton)
+            };
+        }
+
+        /// <summary>
+        /// Pairs a grade slider with its reset button. The button holds no reference to the slider.
+        /// Every reset button uses GradeReset_Click, and the only link to its slider is the shared
+        /// parent Grid.
+        /// </summary>
+        private Grid GradeRow(Slider slider)
+        {
+            var resetButton = new Button();
+            resetButton.Click += GradeReset_Click;
+
+            var row = new Grid();
+            // The first column takes the remaining width by default (star sizing) and the Auto
+            // column fits the button. The slider stays in column 0 because it has no SetColumn
+            // call.
+            row.ColumnDefinitions.Add(new ColumnDefinition());
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            Grid.SetColumn(resetButton, 1);
+            row.Children.Add(slider);
+            row.Children.Add(resetButton);
+            return row;
+        }
+
+        /// <summary>
+        /// Passing an element that already has a parent makes Children.Add throw. Each control may
+        /// appear in only one Row or Column.
+        /// </summary>
+        private static StackPanel Row(params UIElement[] children)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal };
+            foreach (var child in children)
+            {
+                row.Children.Add(child);
+            }
+
+            return row;
+        }
+
+        private static StackPanel Column(params UIElement[] children)
+        {
+            var column = new StackPanel();
+            foreach (var child in children)
+            {
+                column.Children.Add(child);
+            }
+
+            return column;
+        }
+    }
+}

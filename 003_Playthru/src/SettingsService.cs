@@ -1,0 +1,64 @@
+using System;
+using System.IO;
+using System.Text.Json;
+
+namespace Playthru
+{
+    public class AppSettings
+    {
+        public string? SelectedVideoDeviceId { get; set; }
+        public string? SelectedAudioOutputDeviceId { get; set; }
+        public string? SelectedAudioInputDeviceId { get; set; }
+        public double BlurSpread { get; set; }
+        public double DarkenPercent { get; set; }
+    }
+
+    public static class SettingsService
+    {
+        /// <summary>
+        /// The file sits next to the executable. If that folder cannot be written, Save drops the
+        /// change without notice.
+        /// </summary>
+        private static string SettingsPath =>
+            Path.Combine(AppContext.BaseDirectory, "settings.json");
+
+        public static AppSettings Load()
+        {
+            try
+            {
+                // A missing or unreadable file, invalid JSON, or a literal null all yield a fresh
+                // default object.
+                if (File.Exists(SettingsPath))
+                {
+                    string json = File.ReadAllText(SettingsPath);
+                    var result = JsonSerializer.Deserialize<AppSettings>(json);
+                    if (result != null)
+                        return result;
+                }
+            }
+            catch
+            {
+                // fallthrough to default below
+            }
+
+            return new AppSettings();
+        }
+
+        /// <summary>
+        /// The whole file is overwritten. Callers Load, change one field, then Save, so the other
+        /// fields are kept.
+        /// </summary>
+        public static void Save(AppSettings settings)
+        {
+            try
+            {
+                var opts = new JsonSerializerOptions { WriteIndented = true };
+                File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings, opts));
+            }
+            catch
+            {
+                // ignore save errors
+            }
+        }
+    }
+}
