@@ -22,6 +22,9 @@ namespace Playthru
             bool bDefault,
             IntPtr ppFormat);
 
+        [PreserveSig] int ResetDeviceFormat(
+            string pszDeviceName);
+
         [PreserveSig] int SetDeviceFormat(
             string pszDeviceName,
             IntPtr pEndpointFormat,
@@ -78,47 +81,12 @@ namespace Playthru
         eCommunications = 2
     }
 
-    public class AudioDeviceSwitcher
+    /// <summary>
+    /// The PolicyConfigClient coclass that implements IPolicyConfig; AudioDeviceSwitcher creates it.
+    /// </summary>
+    [ComImport]
+    [Guid("870af99c-171d-4f9e-af0d-e63df40c2bc9")]
+    internal class PolicyConfigClient
     {
-        /// <summary>
-        /// Each call creates a new policy object. The cast to IPolicyConfig queries the COM
-        /// interface and throws InvalidCastException if it is not supported.
-        /// </summary>
-        public void SetDefaultPlaybackDevice(string deviceId)
-        {
-            var policyType = Type.GetTypeFromCLSID(new Guid("870af99c-171d-4f9e-af0d-e63df40c2bc9"));
-            if (policyType == null)
-                throw new InvalidOperationException("PolicyConfigClient CLSID not found.");
-
-            var policyObj = Activator.CreateInstance(policyType);
-            if (policyObj == null)
-                throw new InvalidOperationException("Failed to create PolicyConfigClient.");
-
-            var policy = (IPolicyConfig)policyObj;
-
-            // All three roles are set so apps that open the default device for any role get this
-            // endpoint.
-            policy.SetDefaultEndpoint(deviceId, ERole.eConsole);
-            policy.SetDefaultEndpoint(deviceId, ERole.eMultimedia);
-            policy.SetDefaultEndpoint(deviceId, ERole.eCommunications);
-        }
-
-        /// <summary>
-        /// Reads the multimedia role only. Any error returns null, and the caller then skips
-        /// switching.
-        /// </summary>
-        public static string? GetCurrentDefaultRenderId()
-        {
-            try
-            {
-                using var enumerator = new MMDeviceEnumerator();
-                var device = enumerator.GetDefaultAudioEndpoint(DataFlow.Render, Role.Multimedia);
-                return device?.ID;
-            }
-            catch
-            {
-                return null;
-            }
-        }
     }
 }

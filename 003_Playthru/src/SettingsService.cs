@@ -4,15 +4,6 @@ using System.Text.Json;
 
 namespace Playthru
 {
-    public class AppSettings
-    {
-        public string? SelectedVideoDeviceId { get; set; }
-        public string? SelectedAudioOutputDeviceId { get; set; }
-        public string? SelectedAudioInputDeviceId { get; set; }
-        public double BlurSpread { get; set; }
-        public double DarkenPercent { get; set; }
-    }
-
     public static class SettingsService
     {
         /// <summary>
@@ -21,6 +12,11 @@ namespace Playthru
         /// </summary>
         private static string SettingsPath =>
             Path.Combine(AppContext.BaseDirectory, "settings.json");
+
+        /// <summary>
+        /// Whether the settings file is there; read before Load, which never tells a missing file apart.
+        /// </summary>
+        public static bool Exists => File.Exists(SettingsPath);
 
         public static AppSettings Load()
         {

@@ -382,7 +382,6 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
             // Only a hardware device at feature level 11_1 is accepted. If none exists this
             // throws, and the catch below returns false with everything released.
             Device = D3D11.D3D11CreateDevice(
-                null,
                 DriverType.Hardware,
                 DeviceCreationFlags.BgraSupport | DeviceCreationFlags.VideoSupport,
                 [FeatureLevel.Level_11_1]);
@@ -762,6 +761,44 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
         return _borrowedInputView;
     }
 
+    private ID3D11VideoProcessorOutputView GetOrCreateBorrowedView(ID3D11Texture2D texture)
+        => GetOrCreateOutputView(texture, _enumerator!, _borrowedViews, _borrowedViewTargets, ref _borrowedViewNext);
+
+    private ID3D11VideoProcessorOutputView GetOrCreateDisplayOutputView(ID3D11Texture2D texture)
+        => GetOrCreateOutputView(texture, _displayEnumerator!, _displayOutputViews, _displayOutputViewTargets, ref _displayOutputViewNext);
+
+    /// <summary>
+    /// The cached output view for a target texture, or a new one in the next slot of the ring,
+    /// releasing the view that was there.
+    /// </summary>
+    private ID3D11VideoProcessorOutputView GetOrCreateOutputView(
+        ID3D11Texture2D texture,
+        ID3D11VideoProcessorEnumerator enumerator,
+        ID3D11VideoProcessorOutputView?[] views,
+        IntPtr[] targets,
+        ref int next)
+    {
+        var target = texture.NativePointer;
+        for (var i = 0; i < targets.Length; i++)
+        {
+            if (views[i] is not null && targets[i] == target)
+                return views[i]!;
+        }
+
+        var description = new VideoProcessorOutputViewDescription
+        {
+            ViewDimension = VideoProcessorOutputViewDimension.Texture2D,
+            Texture2D = new Texture2DVideoProcessorOutputView { MipSlice = 0 },
+        };
+        var view = _videoDevice!.CreateVideoProcessorOutputView(texture, enumerator, description);
+        var slot = next % views.Length;
+        views[slot]?.Dispose();
+        views[slot] = view;
+        targets[slot] = target;
+        next++;
+        return view;
+    }
+
     /// <summary>
     /// Scale a texture into <paramref name="output"/> through the video
     /// processor's own scaler; used for the ambient downscale.
@@ -824,8 +861,8 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
 
         // Limited range is the default. Only an explicit Full selection reads the input as 0-255.
         var nominalRange = _colorRange == ColorRangeMode.Full
-            ? (uint)VideoProcessorNominalRange.Range0_255
-            : (uint)VideoProcessorNominalRange.Range16_235;
+            ? (uint)VideoProcessorNominalRange.Range_0_255
+            : (uint)VideoProcessorNominalRange.Range_16_235;
         // In Auto, heights above 576, the tallest standard-definition height, use BT.709 (matrix
         // 1). Everything else uses BT.601 (matrix 0).
         var yuvMatrix = (_colorMatrix == ColorMatrixMode.Bt709)
@@ -847,7 +884,7 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
             RGB_Range = 0,
             YCbCr_Matrix = 0,
             YCbCr_xvYCC = 0,
-            Nominal_Range = (uint)VideoProcessorNominalRange.Range0_255,
+            Nominal_Range = (uint)VideoProcessorNominalRange.Range_0_255,
         };
 
         try
@@ -992,3 +1029,9 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
         _initialized = false;
     }
 }
+
+/// <summary>How the input's luma range is read; the settings keep these names as text.</summary>
+public enum ColorRangeMode { Auto, Full, Limited }
+
+/// <summary>Which YUV matrix converts the input; the settings keep these names as text.</summary>
+public enum ColorMatrixMode { Auto, Bt601, Bt709 }

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Microsoft.UI.Xaml.Controls;
 using Vortice.Direct3D11;
+using SharpGen.Runtime;
 using Vortice.DXGI;
 
 namespace Playthru

@@ -1,7 +1,8 @@
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS
 {
-    using System;
-    using System.Runtime.CompilerServices;
+    using global::System;
+    using System = global::System;
+    using global::System.Runtime.CompilerServices;
 
     internal class AutoInitialize
     {

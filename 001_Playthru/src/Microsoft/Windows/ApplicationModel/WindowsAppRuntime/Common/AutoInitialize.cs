@@ -1,6 +1,6 @@
 namespace Microsoft.Windows.ApplicationModel.WindowsAppRuntime.Common
 {
-    using System.Runtime.CompilerServices;
+    using global::System.Runtime.CompilerServices;
 
     /// <summary>
     /// Runs the runtime lookup before any other code in the module, so the Windows App SDK is
