@@ -22,7 +22,7 @@ namespace Playthru
         }
 
         private MediaCapture? mediaCapture;
-        private MediaFrameReader? frameReader;
+        private MediaFrameReader? _frameReader;
 
         private CanvasDevice? canvasDevice;
         private CanvasBitmap? latestCanvasBitmap;
@@ -33,7 +33,7 @@ namespace Playthru
         private DeviceInformation? selectedVideoDevice;
 
         // state for the boot splash to main menu animation
-        private IntroPhase introPhase = IntroPhase.BootSplash;
+        private IntroPhase _introPhase = IntroPhase.BootSplash;
         private double introProgress = 0.0;
         /// <summary>
         /// 120 ticks at the 16 ms interval is about 1.9 s.
@@ -49,11 +49,6 @@ namespace Playthru
         private const double IntroFadeStep = 0.08;   // logo fade speed
 
         private AudioInputRouter audioInputRouter = new AudioInputRouter();
-
-        public MainWindow()
-        {
-            this.InitializeComponent();
-        }
 
         // window load
         private async void MainWindow_Loaded(object sender, RoutedEventArgs e)
@@ -116,16 +111,16 @@ namespace Playthru
             if (renderTimer != null)
                 return;
 
-            introPhase = IntroPhase.BootSplash;
+            _introPhase = IntroPhase.BootSplash;
             introProgress = 0.0;
 
-            GlassPanel.Opacity = 0.0;
-            GlassPanelTransform.X = 0.0;
+            MenuCard.Opacity = 0.0;
+            MenuCardTransform.X = 0.0;
             // The panel starts 80 px low and invisible. The slide in the main menu phase moves it
             // back to 0 in fixed steps.
-            GlassPanelTransform.Y = 80.0;
+            MenuCardTransform.Y = 80.0;
 
-            GlassCenterLogo.Opacity = 1.0;
+            StartupCanvas.Opacity = 1.0;
 
             renderTimer = new DispatcherTimer
             {
@@ -138,10 +133,10 @@ namespace Playthru
         private void RenderTimer_Tick(object? sender, object? e)
         {
             // Hidden stops all animation work while the timer keeps ticking.
-            if (introPhase == IntroPhase.Hidden)
+            if (_introPhase == IntroPhase.Hidden)
                 return;
 
-            if (introPhase == IntroPhase.BootSplash)
+            if (_introPhase == IntroPhase.BootSplash)
             {
                 // After 120 steps of 1/120, rounding can leave the value just under 1.0. The >=
                 // check and clamp then finish one tick later at most.
@@ -149,34 +144,34 @@ namespace Playthru
                 if (introProgress >= 1.0)
                 {
                     introProgress = 1.0;
-                    introPhase = IntroPhase.MainMenu;
+                    _introPhase = IntroPhase.MainMenu;
                 }
                 return;
             }
 
-            if (introPhase == IntroPhase.MainMenu)
+            if (_introPhase == IntroPhase.MainMenu)
             {
                 // hide logo a little before panel fully seen
-                double panelProgress = GlassPanel.Opacity;
+                double panelProgress = MenuCard.Opacity;
                 // The logo reaches 0 once panel opacity passes 1/1.3, about 0.77, so by the 10th
                 // fade tick. It reads opacity before this tick's fade step, so it trails the panel
                 // by one tick.
                 double logoOpacity = 1.0 - panelProgress * 1.3;
-                GlassCenterLogo.Opacity = Math.Max(0.0, logoOpacity);
+                StartupCanvas.Opacity = Math.Max(0.0, logoOpacity);
 
                 // panel slides up and fades in
-                if (GlassPanelTransform.Y > 0.0)
+                if (MenuCardTransform.Y > 0.0)
                 {
-                    GlassPanelTransform.Y -= 80.0 * IntroSlideStep;
-                    if (GlassPanelTransform.Y < 0.0)
-                        GlassPanelTransform.Y = 0.0;
+                    MenuCardTransform.Y -= 80.0 * IntroSlideStep;
+                    if (MenuCardTransform.Y < 0.0)
+                        MenuCardTransform.Y = 0.0;
                 }
 
-                if (GlassPanel.Opacity < 1.0)
+                if (MenuCard.Opacity < 1.0)
                 {
-                    GlassPanel.Opacity += IntroFadeStep;
-                    if (GlassPanel.Opacity > 1.0)
-                        GlassPanel.Opacity = 1.0;
+                    MenuCard.Opacity += IntroFadeStep;
+                    if (MenuCard.Opacity > 1.0)
+                        MenuCard.Opacity = 1.0;
                 }
                 
                 return;
@@ -185,8 +180,8 @@ namespace Playthru
 
         private void BindFrameReader(MediaFrameReader reader)
         {
-            frameReader = reader;
-            frameReader.FrameArrived += FrameReader_FrameArrived;
+            _frameReader = reader;
+            _frameReader.FrameArrived += OnFrameArrived;
         }
 
         /// <summary>
@@ -256,7 +251,7 @@ namespace Playthru
             EnsureRenderTimer();
 
             // A non-null mediaCapture means capture is already running. Switching devices must
-            // clear it first, as CleanupCameraCaptureAsync does.
+            // clear it first, as StopCaptureAsync does.
             if (mediaCapture != null)
                 return;
 
@@ -281,7 +276,7 @@ namespace Playthru
             await StartVideoCaptureAsync(selectedVideoDevice);
         }
 
-        private async Task StartVideoCaptureAsync(DeviceInformation device)
+        private async Task<bool> StartVideoCaptureAsync(DeviceInformation device)
         {
             var capture = new Windows.Media.Capture.MediaCapture();
 
@@ -329,7 +324,24 @@ namespace Playthru
             // The handler is attached before StartAsync so the first frames are not missed.
             BindFrameReader(reader);
 
-            await reader.StartAsync();
+            return await reader.StartAsync() == MediaFrameReaderStartStatus.Success;
+        }
+
+        /// <summary>
+        /// Starts capture on a device in place of any capture already running: true once its frame
+        /// reader runs, false when the device cannot be opened.
+        /// </summary>
+        private async Task<bool> StartCaptureAsync(DeviceInformation device)
+        {
+            await StopCaptureAsync();
+            try
+            {
+                return await StartVideoCaptureAsync(device);
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         private static MediaFrameFormat? FindFormat(MediaFrameSource source, string subtype)
@@ -346,27 +358,27 @@ namespace Playthru
         }
 
         // CLEANUP FOR NEW VIDEO DEVICE
-        private async Task CleanupCameraCaptureAsync()
+        private async Task StopCaptureAsync()
         {
             try
             {
                 // stop reading new frames
-                if (frameReader != null)
+                if (_frameReader != null)
                 {
                     // The reader is stopped before FrameArrived is detached and it is disposed, so
                     // no frame event runs against a disposed reader. It goes before the
                     // MediaCapture that created it.
-                    await frameReader.StopAsync();
-                    frameReader.FrameArrived -= FrameReader_FrameArrived;
-                    frameReader.Dispose();
-                    frameReader = null;
+                    await _frameReader.StopAsync();
+                    _frameReader.FrameArrived -= OnFrameArrived;
+                    _frameReader.Dispose();
+                    _frameReader = null;
                 }
 
                 // release first camera capture runtime
                 if (mediaCapture != null)
                 {
                     mediaCapture.Dispose();
-                    // Clearing the field lets StartVideoCaptureAsync set it again for the new
+                    // Clearing the field lets StartCaptureAsync set it again for the new
                     // device.
                     mediaCapture = null;
                 }
@@ -414,7 +426,7 @@ namespace Playthru
             SettingsService.Save(settings);
 
             // dispose everything from first camera cleanly
-            await CleanupCameraCaptureAsync();
+            await StopCaptureAsync();
 
             // now start capture for the chosen device
             await StartVideoCaptureAsync(device);

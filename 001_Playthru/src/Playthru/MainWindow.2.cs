@@ -6,7 +6,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using Windows.Graphics;
 using Windows.Graphics.Capture;
-using DirectCapture;
 using Windows.Graphics.DirectX;
 using Microsoft.UI;
 using Microsoft.UI.Composition;

@@ -118,6 +118,13 @@ namespace Playthru
         private void InitializeComponent()
         {
             RootGrid = new Grid();
+            // The brushes the wizard, the settings tabs and the status lines look up by key.
+            RootGrid.Resources["AccentBrush"] = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0x8B, 0x5C, 0xF6));
+            RootGrid.Resources["PanelBorderBrush"] = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0x3A, 0x3A, 0x4A));
+            RootGrid.Resources["TextPrimaryBrush"] = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0xE6, 0xE6, 0xF5));
+            RootGrid.Resources["TextSecondaryBrush"] = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0xA0, 0xA0, 0xB4));
+            RootGrid.Resources["StatusOkBrush"] = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0x4A, 0xDE, 0x80));
+            RootGrid.Resources["StatusErrBrush"] = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0xF8, 0x71, 0x71));
 
             StartupFadeOut = new Storyboard();
             StartupFadeOut.Completed += StartupFadeOut_Completed;

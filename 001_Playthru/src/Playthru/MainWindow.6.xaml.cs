@@ -197,7 +197,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async Task StartupAsync()
+    private async Task LoadDevicesAsync()
     {
         var videoDevices = await DeviceInformation.FindAllAsync(DeviceClass.VideoCapture);
         _videoDevices = videoDevices.ToList();
@@ -322,7 +322,7 @@ public sealed partial class MainWindow : Window
         ResolveStartupMenu();
     }
 
-    private async Task LoadMenuBackgroundAsync()
+    private async Task LoadMenuBackgroundStillAsync()
     {
         if (_menuBackgroundLoaded)
         {

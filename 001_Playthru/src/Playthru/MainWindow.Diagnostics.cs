@@ -126,7 +126,7 @@ public sealed partial class MainWindow
             // contents.
             await _menuPreviewBitmapSource.SetBitmapAsync(bitmap);
             bitmap.Dispose();
-            TestPreviewFrame.Source = _menuPreviewBitmapSource;
+            TestPreviewImage.Source = _menuPreviewBitmapSource;
         }
         catch (Exception)
         {

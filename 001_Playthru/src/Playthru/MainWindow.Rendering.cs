@@ -206,11 +206,11 @@ public sealed partial class MainWindow
             if (grade && _colorGradeFilter is not null)
             {
                 var gradeValues = ShaderFilters.ColorGradeValues(_appSettings);
-                _colorGradeValues[0] = gradeValues.Contrast;
-                _colorGradeValues[1] = gradeValues.Gamma;
-                _colorGradeValues[2] = gradeValues.Brightness;
-                _colorGradeFilter.SetVector("colorScale", gradeValues.ColorScale);
-                _colorGradeFilter.SetVector("saturation", gradeValues.Saturation);
+                _colorGradeValues[0] = gradeValues.shadows;
+                _colorGradeValues[1] = gradeValues.midtones;
+                _colorGradeValues[2] = gradeValues.highlights;
+                _colorGradeFilter.SetVector("colorScale", gradeValues.colorScale);
+                _colorGradeFilter.SetVector("saturation", gradeValues.saturation);
                 current = _colorGradeFilter.Apply(
                     current,
                     ColorGradeConstants,
@@ -253,11 +253,11 @@ public sealed partial class MainWindow
             if (grade && _colorGradeFilter is not null)
             {
                 var gradeValues = ShaderFilters.ColorGradeValues(_appSettings);
-                _colorGradeValues[0] = gradeValues.Contrast;
-                _colorGradeValues[1] = gradeValues.Gamma;
-                _colorGradeValues[2] = gradeValues.Brightness;
-                _colorGradeFilter.SetVector("colorScale", gradeValues.ColorScale);
-                _colorGradeFilter.SetVector("saturation", gradeValues.Saturation);
+                _colorGradeValues[0] = gradeValues.shadows;
+                _colorGradeValues[1] = gradeValues.midtones;
+                _colorGradeValues[2] = gradeValues.highlights;
+                _colorGradeFilter.SetVector("colorScale", gradeValues.colorScale);
+                _colorGradeFilter.SetVector("saturation", gradeValues.saturation);
                 _colorGradeFilter.Apply(null, ColorGradeConstants, _colorGradeValues, 3);
             }
             if (fxaa && _edgeAaFilter is not null)

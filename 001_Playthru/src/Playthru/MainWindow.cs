@@ -532,6 +532,24 @@ namespace Playthru
             await LoadStartupIconAsync();
         }
 
+        // The spinning startup icon is the app's own icon (the one SetWindowIcon gives the
+        // window). Without the file it stays null and the canvas draws the name instead.
+        private async Task LoadStartupIconAsync()
+        {
+            string iconPath = Path.Combine(AppContext.BaseDirectory, "Assets", "app.ico");
+            if (_startupIcon is not null || !File.Exists(iconPath))
+            {
+                return;
+            }
+            try
+            {
+                _startupIcon = await CanvasBitmap.LoadAsync(StartupCanvas, iconPath);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
         private void DismissIntro()
         {
             // The guard makes the fade run once even when a right tap and the phase timer both

@@ -850,7 +850,7 @@ public sealed partial class MainWindow : Window
         // moving to another step.
         if (_wizardStep < 3)
         {
-            GoToStep(_wizardStep + 1, animated: true);
+            GoToStep(_wizardStep + 1, animate: true);
             return;
         }
 
@@ -861,7 +861,7 @@ public sealed partial class MainWindow : Window
     {
         if (_wizardStep > 1)
         {
-            GoToStep(_wizardStep - 1, animated: true);
+            GoToStep(_wizardStep - 1, animate: true);
         }
     }
 
