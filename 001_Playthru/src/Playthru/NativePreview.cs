@@ -2,9 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Threading;
-using SharpGen.Runtime;
 using Vortice.Direct3D11;
-using Vortice.DXGI;
 using static Playthru.NativeWindowApi;
 
 namespace Playthru
@@ -21,7 +19,6 @@ namespace Playthru
     internal sealed class NativePreview : IDisposable
     {
         private const string ClassName = "Playthru.NativePreview";
-        private const uint BufferCount = 2;
         private const int FrameMs = 16;
         /// <summary>How long Dispose waits for the thread to finish and tear its window down.</summary>
         private const int StopWaitMs = 2000;
@@ -80,7 +77,7 @@ namespace Playthru
         {
             nint instance = GetModuleHandleW(null);
             nint window = nint.Zero;
-            IDXGISwapChain1? chain = null;
+            RawVideoSurface? surface = null;
             try
             {
                 WNDCLASSEX windowClass = new WNDCLASSEX
@@ -102,25 +99,9 @@ namespace Playthru
                 if (window == nint.Zero)
                     throw new InvalidOperationException($"CreateWindowEx failed ({Marshal.GetLastWin32Error()})");
 
-                ID3D11Device device = _device!;
-                using (IDXGIDevice dxgiDevice = device.QueryInterface<IDXGIDevice>())
-                using (IDXGIAdapter adapter = dxgiDevice.GetAdapter())
-                using (IDXGIFactory2 factory = adapter.GetParent<IDXGIFactory2>())
-                {
-                    chain = factory.CreateSwapChainForHwnd(device, window, new SwapChainDescription1
-                    {
-                        Width = (uint)_width,
-                        Height = (uint)_height,
-                        Format = Format.B8G8R8A8_UNorm,
-                        SampleDescription = new SampleDescription(1, 0),
-                        BufferUsage = Vortice.DXGI.Usage.RenderTargetOutput,
-                        BufferCount = BufferCount,
-                        // The frame is stretched to whatever size the window is dragged to.
-                        Scaling = Scaling.Stretch,
-                        SwapEffect = SwapEffect.FlipDiscard,
-                        AlphaMode = AlphaMode.Ignore,
-                    });
-                }
+                // The same window swap chain the main window presents the video through.
+                surface = RawVideoSurface.TryCreateForWindow(_device!, window, _width, _height, out string failure)
+                    ?? throw new InvalidOperationException(failure);
 
                 Stopwatch clock = new Stopwatch();
                 while (!_stop)
@@ -142,18 +123,11 @@ namespace Playthru
                     if (_stop) break;
 
                     bool drawn;
-                    // With a flip model chain Direct3D 11 rotates the buffers, so buffer 0 is
-                    // always the one to draw into.
-                    using (ID3D11Texture2D backBuffer = chain.GetBuffer<ID3D11Texture2D>(0))
+                    using (ID3D11Texture2D? backBuffer = surface.WaitForRoom() ? surface.GetBackBuffer() : null)
                     {
-                        drawn = _drawFrame!(backBuffer);
+                        drawn = backBuffer is not null && _drawFrame!(backBuffer);
                     }
-                    if (drawn)
-                    {
-                        // DXGI_STATUS_OCCLUDED (minimised) is a success code and is not an error.
-                        Result result = chain.Present(1, PresentFlags.None);
-                        if (result.Failure) throw new InvalidOperationException($"Present failed: 0x{result.Code:X8}");
-                    }
+                    if (drawn) surface.Present();
 
                     int left = FrameMs - (int)clock.ElapsedMilliseconds;
                     if (left > 0) Thread.Sleep(left);
@@ -165,7 +139,7 @@ namespace Playthru
             }
             finally
             {
-                try { chain?.Dispose(); } catch { }
+                surface?.Dispose();
                 try { _device?.Dispose(); } catch { }
                 _device = null;
                 if (window != nint.Zero && IsWindow(window)) DestroyWindow(window);
