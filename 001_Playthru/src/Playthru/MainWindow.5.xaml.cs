@@ -138,11 +138,18 @@ namespace Playthru
 
             StatsText = new TextBlock();
             StatsOverlay = new Border { Child = StatsText };
+            StatsOverlay.Visibility = Visibility.Collapsed;
 
             StartupCanvas = new CanvasControl();
             StartupCanvas.Draw += StartupCanvas_Draw;
             StartupOverlay = new Grid();
             StartupOverlay.Children.Add(StartupCanvas);
+            // The intro lets taps through to the feed below, where a right tap or double tap ends it.
+            StartupOverlay.IsHitTestVisible = false;
+            var startupFade = new DoubleAnimation { To = 0, Duration = TimeSpan.FromMilliseconds(500) };
+            Storyboard.SetTarget(startupFade, StartupOverlay);
+            Storyboard.SetTargetProperty(startupFade, "Opacity");
+            StartupFadeOut.Children.Add(startupFade);
 
             BuildMenuOverlay();
             BuildSettingsOverlay();
@@ -167,43 +174,74 @@ namespace Playthru
             ContextMenu = new MenuFlyout();
 
             var settingsItem = new MenuFlyoutItem();
+            settingsItem.Text = "Settings";
             settingsItem.Click += SettingsMenuItem_Click;
             ContextMenu.Items.Add(settingsItem);
 
             var returnToMenuItem = new MenuFlyoutItem();
+            returnToMenuItem.Text = "Return to menu";
             returnToMenuItem.Click += ReturnToMenuItem_Click;
             ContextMenu.Items.Add(returnToMenuItem);
 
             // Stats and native preview are toggle items, so their checked state flips on click
             // before the Click handler runs.
             StatsMenuItem = new ToggleMenuFlyoutItem();
+            StatsMenuItem.Text = "Stats for nerds";
             StatsMenuItem.Click += StatsMenuItem_Click;
             ContextMenu.Items.Add(StatsMenuItem);
 
             NativePreviewMenuItem = new ToggleMenuFlyoutItem();
+            NativePreviewMenuItem.Text = "Native preview window (test)";
             NativePreviewMenuItem.Click += NativePreviewMenuItem_Click;
             ContextMenu.Items.Add(NativePreviewMenuItem);
 
             var checkForUpdatesItem = new MenuFlyoutItem();
+            checkForUpdatesItem.Text = "Check for updates";
             checkForUpdatesItem.Click += CheckForUpdatesMenuItem_Click;
             ContextMenu.Items.Add(checkForUpdatesItem);
 
             var resetSettingsItem = new MenuFlyoutItem();
+            resetSettingsItem.Text = "Reset settings";
             resetSettingsItem.Click += ResetSettingsMenuItem_Click;
             ContextMenu.Items.Add(resetSettingsItem);
 
             var copyDiagnosticsItem = new MenuFlyoutItem();
+            copyDiagnosticsItem.Text = "Copy diagnostics";
             copyDiagnosticsItem.Click += CopyDiagnosticsMenuItem_Click;
             ContextMenu.Items.Add(copyDiagnosticsItem);
 
             var forceCrashItem = new MenuFlyoutItem();
+            forceCrashItem.Text = "Force crash (test)";
             forceCrashItem.Click += ForceCrashMenuItem_Click;
             ContextMenu.Items.Add(forceCrashItem);
 
             // Diagnostics toggles live in the app menu flyout; each fires the same handler.
+            // They are the video window menu's entries 10 to 24 in its order, each Tag the key
+            // ApplyDiagnosticToggle switches and each check mark the switch's starting value.
+            var diagnostics = new (string Text, string Key, bool On)[]
+            {
+                ("Background blur", "blur", _diagBlur),
+                ("Background darkening", "darken", _diagDarken),
+                ("On-canvas readout", "readout", _diagReadout),
+                ("Effects chain", "effects", _diagEffects),
+                ("XAML frame metrics", "xamlmetrics", _diagXamlMetrics),
+                ("Stats sampling (500ms)", "statstimer", _diagStatsTimer),
+                ("Target check (250ms)", "safetytimer", _diagSafetyTimer),
+                ("AUDIO: capture and route (test)", "audio", _diagAudio),
+                ("FEED: hidden, draw pattern instead (test)", "synthetic", _diagSynthetic),
+                ("CONVERT: CPU instead of video processor (test)", "cpuconvert", _diagCpuConvert),
+                ("PIPELINE: CPU only, no converter at all (test)", "cpupipeline", _diagCpuPipeline),
+                ("RENDER: own chain, own window (normal)", "rawchain", _diagRawChain),
+                ("RENDER: video processor draws the frame (normal)", "rawdraw", _diagRawComposite),
+                ("RENDER: video in its own window (normal)", "videowindow", _diagVideoWindow),
+                ("LOG: stage markers in the debugger (the file always records)", "stages", CrashHandler.EchoToDebugger),
+            };
             for (int i = 0; i < DiagnosticsToggleCount; i++)
             {
                 var diagToggle = new ToggleMenuFlyoutItem();
+                diagToggle.Text = diagnostics[i].Text;
+                diagToggle.Tag = diagnostics[i].Key;
+                diagToggle.IsChecked = diagnostics[i].On;
                 diagToggle.Click += DiagToggle_Click;
                 ContextMenu.Items.Add(diagToggle);
             }
@@ -217,21 +255,33 @@ namespace Playthru
         {
             MenuOverlay = new Grid();
             MenuOverlay.Tapped += MenuOverlay_Tapped;
+            // Hidden until ShowMenuOverlay; the background lets a tap anywhere outside the card close it.
+            MenuOverlay.Visibility = Visibility.Collapsed;
+            MenuOverlay.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
 
             MenuBackgroundStill = new Image();
             MenuBackgroundLoop = new MediaPlayerElement();
+            // Both backdrops show once their file has loaded.
+            MenuBackgroundStill.Visibility = Visibility.Collapsed;
+            MenuBackgroundLoop.Visibility = Visibility.Collapsed;
 
             StepBadgeText1 = new TextBlock();
+            StepBadgeText1.Text = "1";
             // Each badge Border owns its TextBlock. An element can have only one parent, so these
             // cannot be reused elsewhere.
             StepBadge1 = new Border { Child = StepBadgeText1 };
             StepLabel1 = new TextBlock();
+            StepLabel1.Text = StepTitles[0];
             StepBadgeText2 = new TextBlock();
+            StepBadgeText2.Text = "2";
             StepBadge2 = new Border { Child = StepBadgeText2 };
             StepLabel2 = new TextBlock();
+            StepLabel2.Text = StepTitles[1];
             StepBadgeText3 = new TextBlock();
+            StepBadgeText3.Text = "3";
             StepBadge3 = new Border { Child = StepBadgeText3 };
             StepLabel3 = new TextBlock();
+            StepLabel3.Text = StepTitles[2];
 
             MenuTitleText = new TextBlock();
             StepIcon = new FontIcon();
@@ -243,9 +293,13 @@ namespace Playthru
             VideoStatusText = new TextBlock();
             TestPreviewImage = new Image();
             TestPreviewFrame = new Border { Child = TestPreviewImage };
+            // ApplyMenuPreview shows the preview once a frame has arrived.
+            TestPreviewFrame.Visibility = Visibility.Collapsed;
             MenuVideoCombo = new ComboBox();
+            Describe(MenuVideoCombo, "Capture device");
             MenuVideoCombo.SelectionChanged += MenuVideoCombo_SelectionChanged;
             TestVideoButton = new Button();
+            TestVideoButton.Content = "Test";
             TestVideoButton.Click += TestVideoButton_Click;
             // Column adds children in argument order, which is also their top-to-bottom order on
             // screen.
@@ -254,13 +308,17 @@ namespace Playthru
             // Step 2: audio devices.
             AudioOutputStatusText = new TextBlock();
             MenuAudioOutputCombo = new ComboBox();
+            Describe(MenuAudioOutputCombo, "Audio output");
             MenuAudioOutputCombo.SelectionChanged += MenuAudioOutputCombo_SelectionChanged;
             TestAudioOutputButton = new Button();
+            TestAudioOutputButton.Content = "Test";
             TestAudioOutputButton.Click += TestAudioOutputButton_Click;
             AudioInputStatusText = new TextBlock();
             MenuAudioInputCombo = new ComboBox();
+            Describe(MenuAudioInputCombo, "Audio input");
             MenuAudioInputCombo.SelectionChanged += MenuAudioInputCombo_SelectionChanged;
             TestAudioInputButton = new Button();
+            TestAudioInputButton.Content = "Test";
             TestAudioInputButton.Click += TestAudioInputButton_Click;
             Step2Panel = Column(
                 AudioOutputStatusText, MenuAudioOutputCombo, TestAudioOutputButton,
@@ -268,14 +326,17 @@ namespace Playthru
 
             // Step 3: startup options.
             WizardSkipStartupIntroCheck = new CheckBox();
+            WizardSkipStartupIntroCheck.Content = "Skip startup intro";
             // Checked and Unchecked both go to one handler. It also runs when IsChecked is set
             // from code, such as when syncing the two copies.
             WizardSkipStartupIntroCheck.Checked += SkipStartupIntroCheck_Changed;
             WizardSkipStartupIntroCheck.Unchecked += SkipStartupIntroCheck_Changed;
             WizardHideMenuOnAutoStartCheck = new CheckBox();
+            WizardHideMenuOnAutoStartCheck.Content = "Hide menu on auto start";
             WizardHideMenuOnAutoStartCheck.Checked += HideMenuOnAutoStartCheck_Changed;
             WizardHideMenuOnAutoStartCheck.Unchecked += HideMenuOnAutoStartCheck_Changed;
             WizardDiscordPresenceCheck = new CheckBox();
+            WizardDiscordPresenceCheck.Content = "Discord Rich Presence";
             WizardDiscordPresenceCheck.Checked += DiscordPresenceCheck_Changed;
             WizardDiscordPresenceCheck.Unchecked += DiscordPresenceCheck_Changed;
             Step3Panel = Column(WizardSkipStartupIntroCheck, WizardHideMenuOnAutoStartCheck, WizardDiscordPresenceCheck);
@@ -288,6 +349,7 @@ namespace Playthru
             StepHost.Children.Add(Step3Panel);
 
             BackButton = new Button();
+            BackButton.Content = "BACK";
             BackButton.Click += BackButton_Click;
             NextButton = new Button();
             NextButton.Click += NextButton_Click;
@@ -311,6 +373,19 @@ namespace Playthru
             // The card has its own Tapped handler while MenuOverlay also handles Tapped. Taps on
             // the card bubble up to the overlay unless marked handled.
             MenuCard.Tapped += MenuCard_Tapped;
+            // The card is centred with a background of its own, so taps on it stay on it.
+            MenuCard.HorizontalAlignment = HorizontalAlignment.Center;
+            MenuCard.VerticalAlignment = VerticalAlignment.Center;
+            MenuCard.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0x1E, 0x1E, 0x28));
+            // Showing the menu fades the card in as it slides up into place.
+            var menuFade = new DoubleAnimation { From = 0, To = 1, Duration = TimeSpan.FromMilliseconds(240) };
+            Storyboard.SetTarget(menuFade, MenuCard);
+            Storyboard.SetTargetProperty(menuFade, "Opacity");
+            var menuSlide = new DoubleAnimation { From = 80, To = 0, Duration = TimeSpan.FromMilliseconds(240) };
+            Storyboard.SetTarget(menuSlide, MenuCardTransform);
+            Storyboard.SetTargetProperty(menuSlide, "Y");
+            MenuShowStoryboard.Children.Add(menuFade);
+            MenuShowStoryboard.Children.Add(menuSlide);
 
             // The still image is behind the looping video, and the card is in front of both.
             MenuOverlay.Children.Add(MenuBackgroundStill);
@@ -326,8 +401,12 @@ namespace Playthru
         {
             SettingsOverlay = new Grid();
             SettingsOverlay.Tapped += SettingsOverlay_Tapped;
+            // Hidden until ShowSettingsOverlay; the background lets a tap outside the card close it.
+            SettingsOverlay.Visibility = Visibility.Collapsed;
+            SettingsOverlay.Background = new SolidColorBrush(Microsoft.UI.Colors.Transparent);
 
             SettingsBackdropLoop = new MediaPlayerElement();
+            SettingsBackdropLoop.Visibility = Visibility.Collapsed;
 
             SettingsMatrixLayer = new Canvas();
             // SizeChanged fires after layout gives the canvas a size, which is the first point its
@@ -337,12 +416,16 @@ namespace Playthru
             SettingsTitleText = new TextBlock();
             UpdatedNoticeText = new TextBlock();
             UpdatedNoticePanel = new Border { Child = UpdatedNoticeText };
+            UpdatedNoticePanel.Visibility = Visibility.Collapsed;
 
             VideoTabButton = new Button();
+            VideoTabButton.Content = "Video";
             VideoTabButton.Click += VideoTabButton_Click;
             QualityTabButton = new Button();
+            QualityTabButton.Content = "Quality";
             QualityTabButton.Click += QualityTabButton_Click;
             AudioTabButton = new Button();
+            AudioTabButton.Content = "Audio";
             AudioTabButton.Click += AudioTabButton_Click;
 
             // These must run before SettingsScroll below, which places VideoTabPanel,
@@ -352,16 +435,20 @@ namespace Playthru
             BuildAudioTab();
 
             SkipStartupIntroCheck = new CheckBox();
+            SkipStartupIntroCheck.Content = "Skip startup intro";
             SkipStartupIntroCheck.Checked += SkipStartupIntroCheck_Changed;
             SkipStartupIntroCheck.Unchecked += SkipStartupIntroCheck_Changed;
             HideMenuOnAutoStartCheck = new CheckBox();
+            HideMenuOnAutoStartCheck.Content = "Hide menu on auto start";
             HideMenuOnAutoStartCheck.Checked += HideMenuOnAutoStartCheck_Changed;
             HideMenuOnAutoStartCheck.Unchecked += HideMenuOnAutoStartCheck_Changed;
             DiscordPresenceCheck = new CheckBox();
+            DiscordPresenceCheck.Content = "Discord Rich Presence";
             DiscordPresenceCheck.Checked += DiscordPresenceCheck_Changed;
             DiscordPresenceCheck.Unchecked += DiscordPresenceCheck_Changed;
 
             SettingsDoneButton = new Button();
+            SettingsDoneButton.Content = "Done";
             SettingsDoneButton.Click += SettingsDoneButton_Click;
 
             SettingsScroll = new ScrollViewer
@@ -390,6 +477,12 @@ namespace Playthru
             // This mirrors the menu card: the card and the overlay behind it each handle Tapped,
             // and card taps also bubble to SettingsOverlay.
             SettingsCard.Tapped += SettingsCard_Tapped;
+            // A 400-wide card with a 16 margin at the right edge: PositionVideoWindow keeps the
+            // video left of its width plus that margin.
+            SettingsCard.Width = 400;
+            SettingsCard.Margin = new Thickness(16);
+            SettingsCard.HorizontalAlignment = HorizontalAlignment.Right;
+            SettingsCard.Background = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0x1E, 0x1E, 0x28));
 
             SettingsOverlay.Children.Add(SettingsBackdropLoop);
             SettingsOverlay.Children.Add(SettingsCard);
@@ -399,51 +492,80 @@ namespace Playthru
         {
             PresetNameBox = new TextBox();
             PresetCombo = new ComboBox();
+            Describe(PresetCombo, "preset");
             PresetCombo.SelectionChanged += PresetCombo_SelectionChanged;
             PresetStatusText = new TextBlock();
 
             // The save and delete buttons are locals. Only their Click handlers refer to them
             // after construction.
             var presetSaveButton = new Button();
+            presetSaveButton.Content = "Save";
             presetSaveButton.Click += PresetSaveButton_Click;
             var presetDeleteButton = new Button();
+            presetDeleteButton.Content = "Delete";
             presetDeleteButton.Click += PresetDeleteButton_Click;
 
             SaturationSlider = new Slider();
+            Describe(SaturationSlider, "saturation", 0, 200);
             SaturationSlider.ValueChanged += SaturationSlider_ValueChanged;
             VibranceSlider = new Slider();
+            Describe(VibranceSlider, "vibrance");
             VibranceSlider.ValueChanged += VibranceSlider_ValueChanged;
             ContrastSlider = new Slider();
+            Describe(ContrastSlider, "contrast", -100, 100);
             ContrastSlider.ValueChanged += ContrastSlider_ValueChanged;
             ColorRangeCombo = new ComboBox();
+            Describe(ColorRangeCombo, "color range", "Auto", "Full", "Limited");
             ColorRangeCombo.SelectionChanged += ColorRangeCombo_SelectionChanged;
             ColorMatrixCombo = new ComboBox();
+            Describe(ColorMatrixCombo, "color matrix", "Auto", "Bt601", "Bt709");
             ColorMatrixCombo.SelectionChanged += ColorMatrixCombo_SelectionChanged;
             BlurSpreadSlider = new Slider();
+            Describe(BlurSpreadSlider, "background blur");
             BlurSpreadSlider.ValueChanged += BlurSpreadSlider_ValueChanged;
             DarkenSlider = new Slider();
+            Describe(DarkenSlider, "background darken");
             DarkenSlider.ValueChanged += DarkenSlider_ValueChanged;
 
             GradeShadowsSlider = new Slider();
+            Describe(GradeShadowsSlider, "shadows", -100, 100);
+            GradeShadowsSlider.Name = nameof(GradeShadowsSlider);
             GradeShadowsSlider.ValueChanged += GradeShadowsSlider_ValueChanged;
             GradeMidtonesSlider = new Slider();
+            Describe(GradeMidtonesSlider, "mids", -100, 100);
+            GradeMidtonesSlider.Name = nameof(GradeMidtonesSlider);
             GradeMidtonesSlider.ValueChanged += GradeMidtonesSlider_ValueChanged;
             GradeHighlightsSlider = new Slider();
+            Describe(GradeHighlightsSlider, "highs", -100, 100);
+            GradeHighlightsSlider.Name = nameof(GradeHighlightsSlider);
             GradeHighlightsSlider.ValueChanged += GradeHighlightsSlider_ValueChanged;
             GradeTemperatureSlider = new Slider();
+            Describe(GradeTemperatureSlider, "temp", -100, 100);
+            GradeTemperatureSlider.Name = nameof(GradeTemperatureSlider);
             GradeTemperatureSlider.ValueChanged += GradeTemperatureSlider_ValueChanged;
             GradeTintSlider = new Slider();
+            Describe(GradeTintSlider, "tint", -100, 100);
+            GradeTintSlider.Name = nameof(GradeTintSlider);
             GradeTintSlider.ValueChanged += GradeTintSlider_ValueChanged;
             GradeSaturationSlider = new Slider();
+            Describe(GradeSaturationSlider, "sat", -100, 100);
+            GradeSaturationSlider.Name = nameof(GradeSaturationSlider);
             GradeSaturationSlider.ValueChanged += GradeSaturationSlider_ValueChanged;
             GradeRedSlider = new Slider();
+            Describe(GradeRedSlider, "red", -100, 100);
+            GradeRedSlider.Name = nameof(GradeRedSlider);
             GradeRedSlider.ValueChanged += GradeRedSlider_ValueChanged;
             GradeGreenSlider = new Slider();
+            Describe(GradeGreenSlider, "green", -100, 100);
+            GradeGreenSlider.Name = nameof(GradeGreenSlider);
             GradeGreenSlider.ValueChanged += GradeGreenSlider_ValueChanged;
             GradeBlueSlider = new Slider();
+            Describe(GradeBlueSlider, "blue", -100, 100);
+            GradeBlueSlider.Name = nameof(GradeBlueSlider);
             GradeBlueSlider.ValueChanged += GradeBlueSlider_ValueChanged;
 
             var gradeResetAllButton = new Button();
+            gradeResetAllButton.Content = "Reset all";
             gradeResetAllButton.Click += GradeResetAll_Click;
 
             // Grade sliders are wrapped by GradeRow, so their parent is a two-column Grid rather
@@ -475,13 +597,17 @@ namespace Playthru
         private void BuildQualityTab()
         {
             SharpenSlider = new Slider();
+            Describe(SharpenSlider, "sharpen");
             SharpenSlider.ValueChanged += SharpenSlider_ValueChanged;
             AntiAliasingCombo = new ComboBox();
+            Describe(AntiAliasingCombo, "anti-aliasing", "Off", "Edge", "SMAA");
             AntiAliasingCombo.SelectionChanged += AntiAliasingCombo_SelectionChanged;
             AntiAliasingStatusText = new TextBlock();
             SmaaStrengthSlider = new Slider();
+            Describe(SmaaStrengthSlider, "SMAA strength", 50, 300);
             SmaaStrengthSlider.ValueChanged += SmaaStrengthSlider_ValueChanged;
             NoiseReductionSlider = new Slider();
+            Describe(NoiseReductionSlider, "noise reduction");
             NoiseReductionSlider.ValueChanged += NoiseReductionSlider_ValueChanged;
 
             QualityTabPanel = Column(
@@ -495,6 +621,7 @@ namespace Playthru
         private void BuildAudioTab()
         {
             VolumeSlider = new Slider();
+            Describe(VolumeSlider, "volume");
             VolumeSlider.ValueChanged += VolumeSlider_ValueChanged;
 
             AudioTabPanel = Column(VolumeSlider);
@@ -503,27 +630,41 @@ namespace Playthru
         private void BuildUpdateBanner()
         {
             UpdateBannerIcon = new FontIcon();
+            UpdateBannerIcon.Glyph = "\uE896";
             UpdateBannerText = new TextBlock();
             UpdateBannerDots = new StackPanel { Orientation = Orientation.Horizontal };
+            // Three dots, each moved by the TranslateTransform StartCheckingDots animates.
+            for (int i = 0; i < 3; i++)
+            {
+                UpdateBannerDots.Children.Add(new TextBlock { Text = ".", RenderTransform = new TranslateTransform() });
+            }
             UpdateDownloadButton = new Button();
+            UpdateDownloadButton.Content = "Download";
             UpdateDownloadButton.Click += UpdateDownloadButton_Click;
             UpdateLaterButton = new Button();
+            UpdateLaterButton.Content = "Later";
             UpdateLaterButton.Click += UpdateLaterButton_Click;
 
             UpdateBanner = new Border
             {
                 Child = Row(UpdateBannerIcon, UpdateBannerText, UpdateBannerDots, UpdateDownloadButton, UpdateLaterButton)
             };
+            // Hidden until FadeBanner shows it, at the top centre where DrawNotice places the notice.
+            UpdateBanner.Visibility = Visibility.Collapsed;
+            UpdateBanner.HorizontalAlignment = HorizontalAlignment.Center;
+            UpdateBanner.VerticalAlignment = VerticalAlignment.Top;
         }
 
         /// <summary>
         /// Pairs a grade slider with its reset button. The button holds no reference to the slider.
-        /// Every reset button uses GradeReset_Click, and the only link to its slider is the shared
-        /// parent Grid.
+        /// Every reset button uses GradeReset_Click, and its link to its slider is its Tag, which
+        /// holds the slider's field name.
         /// </summary>
         private Grid GradeRow(Slider slider)
         {
             var resetButton = new Button();
+            resetButton.Content = "Reset";
+            resetButton.Tag = slider.Name;
             resetButton.Click += GradeReset_Click;
 
             var row = new Grid();
@@ -536,6 +677,29 @@ namespace Playthru
             row.Children.Add(slider);
             row.Children.Add(resetButton);
             return row;
+        }
+
+        /// <summary>
+        /// Gives a slider its header and range. Called before ValueChanged is hooked, so a range that
+        /// moves the value fires no handler.
+        /// </summary>
+        private static void Describe(Slider slider, string header, double minimum = 0, double maximum = 100)
+        {
+            slider.Header = header;
+            slider.Minimum = minimum;
+            slider.Maximum = maximum;
+        }
+
+        /// <summary>
+        /// Gives a combo its header and one item per stored value, each item's Tag the value.
+        /// </summary>
+        private static void Describe(ComboBox combo, string header, params string[] tags)
+        {
+            combo.Header = header;
+            foreach (string tag in tags)
+            {
+                combo.Items.Add(new ComboBoxItem { Content = tag, Tag = tag });
+            }
         }
 
         /// <summary>
