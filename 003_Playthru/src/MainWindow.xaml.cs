@@ -336,12 +336,17 @@ namespace Playthru
             await StopCaptureAsync();
             try
             {
-                return await StartVideoCaptureAsync(device);
+                if (!await StartVideoCaptureAsync(device)) return false;
             }
             catch (Exception)
             {
                 return false;
             }
+            // The threads that convert and draw the frames; both return when already running.
+            StartRenderThread();
+            StartConverterThread();
+            PreventSleepWhileCapturing(true);
+            return true;
         }
 
         private static MediaFrameFormat? FindFormat(MediaFrameSource source, string subtype)
@@ -360,6 +365,8 @@ namespace Playthru
         // CLEANUP FOR NEW VIDEO DEVICE
         private async Task StopCaptureAsync()
         {
+            // Runs on the UI thread, the thread that asked for the display to stay on.
+            PreventSleepWhileCapturing(false);
             try
             {
                 // stop reading new frames

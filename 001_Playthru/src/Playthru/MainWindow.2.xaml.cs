@@ -518,6 +518,8 @@ public sealed partial class MainWindow : Window
     // frame, draws it under the draw lock and keeps draw timing statistics.
     private void RenderLoop()
     {
+        // A converted frame or a redraw request (RequestRender, the safety timer) wakes the loop.
+        var wakeEvents = new System.Threading.WaitHandle[] { _frameConvertedEvent, _renderWake };
         while (!_renderStopRequested)
         {
             if (_pipelineRebuildPending)
@@ -537,7 +539,7 @@ public sealed partial class MainWindow : Window
 
             long beforeWait = System.Diagnostics.Stopwatch.GetTimestamp();
             // The 4 ms timeout bounds how long a stop or rebuild request goes unnoticed.
-            if (!_frameConvertedEvent.WaitOne(4))
+            if (System.Threading.WaitHandle.WaitAny(wakeEvents, 4) == System.Threading.WaitHandle.WaitTimeout)
             {
                 // The wait time is recorded even when no frame arrived.
                 _lastVblankMs = (System.Diagnostics.Stopwatch.GetTimestamp() - beforeWait) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
@@ -546,6 +548,8 @@ public sealed partial class MainWindow : Window
             _lastVblankMs = (System.Diagnostics.Stopwatch.GetTimestamp() - beforeWait) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
 
             if (_renderStopRequested) break;
+            // This draw answers any redraw request made so far.
+            System.Threading.Volatile.Write(ref _renderRequested, 0);
             // Waits for room before taking the draw lock, so the lock is not held during that
             // wait.
             _rawSurface?.WaitForRoom();

@@ -205,7 +205,7 @@ public sealed partial class MainWindow
             long lastDrawn = Volatile.Read(ref _lastFrameDrawnTicks);
             // No check runs while the draw stamp is 0 or a rebuild is already pending, so one
             // stall never queues a second rebuild.
-            if (_closed || _frameReader is null || lastDrawn == 0
+            if (_closed || (_frameReader is null && !_feedReopenFailed) || lastDrawn == 0
                 || _pipelineRebuildPending)
             {
                 return;
@@ -297,8 +297,8 @@ public sealed partial class MainWindow
     {
         // _reopeningFeed stops overlapping reopens, since the watchdog can queue another while
         // StartCaptureAsync is still awaited. A null _frameReader means capture is off, so there
-        // is nothing to reopen.
-        if (_closed || _frameReader is null || _reopeningFeed)
+        // is nothing to reopen, unless a reopen failed: the feed is still wanted then.
+        if (_closed || (_frameReader is null && !_feedReopenFailed) || _reopeningFeed)
         {
             return;
         }
@@ -319,6 +319,7 @@ public sealed partial class MainWindow
         try
         {
             bool opened = await StartCaptureAsync(_videoDevices[deviceIndex]);
+            _feedReopenFailed = !opened;
             // An empty text with Idle clears any earlier fault message.
             SetStatus(VideoStatusText,
                 opened ? "" : "No signal. Check the cable and the device selection.",

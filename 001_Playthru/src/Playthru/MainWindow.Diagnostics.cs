@@ -485,7 +485,8 @@ public sealed partial class MainWindow
         }
 
         UpdateAmbientPass();
-        if (_diagRawComposite && _diagRawChain && _rawSurface is not null)
+        // Only a converter frame can be composited: RenderCompositedFrame reads the converter's slots.
+        if (usedGpuBitmap && _diagRawComposite && _diagRawChain && _rawSurface is not null)
         {
             _lastFrameDraw = "vp";
             RenderCompositedFrame();

@@ -114,6 +114,8 @@ namespace Playthru
         private uint _lastFrameHash;
         private bool _lastFrameHashValid;
         private volatile bool _reopeningFeed;
+        // Set when a reopen could not start the device, which leaves _frameReader null.
+        private volatile bool _feedReopenFailed;
         private volatile bool _closed;
         private long _lastFeedArrivalTicks;
         private long _lastFrameDrawnTicks;

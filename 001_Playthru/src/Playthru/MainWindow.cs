@@ -824,6 +824,8 @@ namespace Playthru
                     using (renderDevice.Lock())
                     {
                         CrashHandler.MarkStage("preview: convert frame");
+                        // Stamped as the render loop does, so the picture check sees the preview drawing.
+                        Volatile.Write(ref _lastFrameDrawnTicks, Environment.TickCount64);
                         return converter.ConvertToTexture(frame, backBuffer);
                     }
                 }
@@ -936,6 +938,7 @@ namespace Playthru
                 // overlay was hidden.
                 _fpsFrames = 0;
                 _fpsClock.Restart();
+                ResetCumulativeStats();
                 SampleStats();
                 return;
             }

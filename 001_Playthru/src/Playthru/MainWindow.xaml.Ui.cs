@@ -702,6 +702,7 @@ namespace Playthru
 
             StopCanary();
             StopRenderThread();
+            StopConverterThread();
             StopNativePreview();
 
             _discordPresenceTimer?.Stop();
