@@ -514,6 +514,8 @@ public sealed partial class MainWindow
             return;
         }
         _appSettings.SkipStartupIntro = box.IsChecked == true;
+        // The other box of the pair shows the new value too.
+        SyncStartupCheckboxes();
         QueueSettingsSave();
     }
 
@@ -527,6 +529,8 @@ public sealed partial class MainWindow
             return;
         }
         _appSettings.HideMenuOnAutoStart = box.IsChecked == true;
+        // The other box of the pair shows the new value too.
+        SyncStartupCheckboxes();
         QueueSettingsSave();
     }
 
@@ -541,6 +545,8 @@ public sealed partial class MainWindow
             return;
         }
         _appSettings.DiscordRichPresence = box.IsChecked == true;
+        // The other box of the pair shows the new value too.
+        SyncStartupCheckboxes();
         QueueSettingsSave();
         ApplyDiscordPresenceSetting();
     }

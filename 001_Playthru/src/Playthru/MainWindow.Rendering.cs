@@ -671,12 +671,16 @@ public sealed partial class MainWindow
                 if (_nativePreview is null) StartNativePreview();
                 else StopNativePreview();
                 break;
-            case 30: BeginUpdateCheck(true); break;
+            case 30:
+                // A manual check clears any earlier dismissal, as the right-click menu's item does.
+                _appSettings.DismissedUpdateVersion = "";
+                BeginUpdateCheck(true);
+                break;
             case 31: ResetSettingsToDefaults(); break;
             case 32: CopyDiagnostics(); break;
-            // Test-only, like the entry that reaches it: the exception propagates out of the
-            // handler like any other crash would.
-            case 33: throw new InvalidOperationException("Forced crash from the menu.");
+            // Test-only, like the entry that reaches it. Thrown from a dispatcher callback of its
+            // own, outside Post's catch, so it propagates like any other crash would.
+            case 33: _dispatcherQueue?.TryEnqueue(() => throw new InvalidOperationException("Forced crash from the menu.")); break;
             case 10: ApplyDiagnosticToggle("blur", !_diagBlur); break;
             case 11: ApplyDiagnosticToggle("darken", !_diagDarken); break;
             case 12: ApplyDiagnosticToggle("readout", !_diagReadout); break;

@@ -461,6 +461,7 @@ namespace Playthru
             if (string.IsNullOrEmpty(restore) || !_audioOutputDevices.Any(d => d.ID == restore)) return;
             try { _audioSwitcher.SetDefaultPlaybackDevice(restore); }
             catch (Exception) { /* Device may have been unplugged; routing continues. */ }
+            RestartRunningAudioRoute();
         }
 
         private void ApplyAudioOutput(int index)
@@ -477,6 +478,18 @@ namespace Playthru
             catch (Exception)
             {
                 // COM failure; routing continues without retargeting.
+            }
+            RestartRunningAudioRoute();
+        }
+
+        // The router's output binds the default device when the route starts, so a running route
+        // is started again on the selected input to play on the new default.
+        private void RestartRunningAudioRoute()
+        {
+            int inputIndex = MenuAudioInputCombo.SelectedIndex - 1;
+            if (_audioInputRouter.IsRunning && inputIndex >= 0 && inputIndex < _audioInputDevices.Count)
+            {
+                ApplyAudioInput(inputIndex);
             }
         }
 
