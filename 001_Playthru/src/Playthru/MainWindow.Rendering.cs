@@ -671,11 +671,8 @@ public sealed partial class MainWindow
                 if (_nativePreview is null) StartNativePreview();
                 else StopNativePreview();
                 break;
-            case 30:
-                // A manual check clears any earlier dismissal, as the right-click menu's item does.
-                _appSettings.DismissedUpdateVersion = "";
-                BeginUpdateCheck(true);
-                break;
+            // The right-click menu's item: it clears any earlier dismissal before checking.
+            case 30: CheckForUpdatesMenuItem_Click(this, new RoutedEventArgs()); break;
             case 31: ResetSettingsToDefaults(); break;
             case 32: CopyDiagnostics(); break;
             // Test-only, like the entry that reaches it. Thrown from a dispatcher callback of its
