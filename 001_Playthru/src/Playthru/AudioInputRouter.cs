@@ -36,9 +36,11 @@ public class AudioInputRouter : IDisposable
         // Releases the previous devices before opening new ones.
         Stop();
 
+        WasapiCapture? capture = null;
+        WasapiOut? output = null;
         try
         {
-            var capture = new WasapiCapture(inputDevice);
+            capture = new WasapiCapture(inputDevice);
             // Overflow drops incoming samples instead of throwing, so a stalled output caps the
             // backlog at 500 ms rather than growing delay.
             var buffer = new BufferedWaveProvider(capture.WaveFormat)
@@ -59,7 +61,7 @@ public class AudioInputRouter : IDisposable
 
             // Shared mode lets other applications keep playing alongside; 50 ms latency keeps the
             // delay short.
-            var output = new WasapiOut(AudioClientShareMode.Shared, 50);
+            output = new WasapiOut(AudioClientShareMode.Shared, 50);
             output.Init(buffer);
             output.Volume = _volume;
 
@@ -74,6 +76,8 @@ public class AudioInputRouter : IDisposable
         }
         catch (Exception)
         {
+            // The half-opened devices are not in the fields yet, so they are released here.
+            try { output?.Dispose(); capture?.StopRecording(); capture?.Dispose(); } catch (Exception) { }
             Stop();
         }
     }

@@ -73,9 +73,9 @@ public sealed partial class MainWindow
         var panel = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0x2B, 0x2B, 0x38));
         var done = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, (byte)MenuResetSettings, (byte)MenuResetSettings, 0x2A));
 
-        StyleStep(StepBadge1, StepBadgeText1, StepLabel1, 1, step, accent, primary, secondary, panel, done);
-        StyleStep(StepBadge2, StepBadgeText2, StepLabel2, 2, step, accent, primary, secondary, panel, done);
-        StyleStep(StepBadge3, StepBadgeText3, StepLabel3, 3, step, accent, primary, secondary, panel, done);
+        StyleStep(StepBadge1, StepBadgeText1, StepLabel1, 1, step, accent, primary, secondary, done, panel);
+        StyleStep(StepBadge2, StepBadgeText2, StepLabel2, 2, step, accent, primary, secondary, done, panel);
+        StyleStep(StepBadge3, StepBadgeText3, StepLabel3, 3, step, accent, primary, secondary, done, panel);
     }
 
     private void StyleStep(Border badge, TextBlock badgeText, TextBlock label, int index, int current,

@@ -208,6 +208,8 @@ public sealed partial class MainWindow : Window
 
                 Windows.Graphics.DirectX.Direct3D11.IDirect3DSurface surface =
                     MarshalInterface<Windows.Graphics.DirectX.Direct3D11.IDirect3DSurface>.FromAbi(surfacePointer);
+                // The wrapper holds its own reference; the one the native call returned is released.
+                Marshal.Release(surfacePointer);
                 _rawTarget = CanvasRenderTarget.CreateFromDirect3D11Surface(canvasDevice, surface, 96f);
                 _rawTargetWidth = width;
                 _rawTargetHeight = height;
@@ -462,7 +464,7 @@ public sealed partial class MainWindow : Window
             // Centres the runs horizontally on the video rectangle and clamps them so a whole run
             // always fits inside the back buffer, even when it is narrow.
             int runX = Math.Clamp(
-                (destination.Left + destination.Right) / 2 - MenuCopyDiagnostics,
+                (destination.Left + destination.Right) / 2 - ProbeRunLength / 2,
                 0,
                 Math.Max(0, width - ProbeRunLength));
             for (int row = 0; row < 16; row++)

@@ -390,6 +390,7 @@ public sealed partial class MainWindow
         catch (Exception ex)
         {
             Debug.WriteLine($"Ambient blur stage failed: {ex.Message}");
+            _ambientPassReady = false;
             return;
         }
 
@@ -474,6 +475,8 @@ public sealed partial class MainWindow
             }
 
             IDirect3DSurface surface = WinRT.MarshalInterface<IDirect3DSurface>.FromAbi(surfacePointer);
+            // The wrapper holds its own reference; the one the native call returned is released.
+            Marshal.Release(surfacePointer);
             _ambientBitmap = CanvasBitmap.CreateFromDirect3D11Surface(renderDevice, surface);
             // The source is recorded only after the bitmap exists, so a failed wrap never matches
             // on a later call.

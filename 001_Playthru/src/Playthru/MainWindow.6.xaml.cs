@@ -342,7 +342,7 @@ public sealed partial class MainWindow : Window
             }
 
             var bytes = File.ReadAllBytes(path);
-            var ras = new InMemoryRandomAccessStream();
+            using var ras = new InMemoryRandomAccessStream();
             using (var writer = new DataWriter(ras.GetOutputStreamAt(0)))
             {
                 writer.WriteBytes(bytes);

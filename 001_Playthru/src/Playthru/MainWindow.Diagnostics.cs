@@ -178,6 +178,8 @@ public sealed partial class MainWindow
             }
             var winrtSurface = WinRT.MarshalInterface<Windows.Graphics.DirectX.Direct3D11.IDirect3DSurface>
                 .FromAbi(surfacePtr);
+            // The wrapper holds its own reference; the one the native call returned is released.
+            System.Runtime.InteropServices.Marshal.Release(surfacePtr);
             _filteredBitmap = CanvasBitmap.CreateFromDirect3D11Surface(device, winrtSurface);
             _filteredBitmapSource = texture;
             return _filteredBitmap;
@@ -479,7 +481,8 @@ public sealed partial class MainWindow
         // shows stale contents.
         if (frameBitmap is null)
         {
-            using var clearOnly = BeginFrameSession(Color.FromArgb(255, 0, 0, 0));
+            // The session is closed before presenting; Present refuses a target with a session open.
+            using (BeginFrameSession(Color.FromArgb(255, 0, 0, 0))) { }
             PresentFrame();
             return;
         }
@@ -781,13 +784,13 @@ public sealed partial class MainWindow
             msSinceResize > 400)
         {
             // The resize stamp is set even if ResizeBuffers throws, so a failing resize is retried
-            // no more often than every 400 ms.
-            _swapChainW = panelW;
-            _swapChainH = panelH;
+            // no more often than every 400 ms. The size is recorded only once the buffers have it.
             _lastSwapChainResizeTicks = now;
             try
             {
-                _swapChain.ResizeBuffers(_swapChainW, _swapChainH, _panelDpi, SwapChainFormat, 2);
+                _swapChain.ResizeBuffers(panelW, panelH, _panelDpi, SwapChainFormat, 2);
+                _swapChainW = panelW;
+                _swapChainH = panelH;
                 // Reassigned so the panel picks up the resized buffers.
                 FeedPanel.SwapChain = _swapChain;
             }
@@ -948,6 +951,8 @@ public sealed partial class MainWindow
             }
             var winrtDevice = WinRT.MarshalInterface<Windows.Graphics.DirectX.Direct3D11.IDirect3DDevice>
                 .FromAbi(rawDxgiDevice);
+            // The wrapper holds its own reference; the one the native call returned is released.
+            System.Runtime.InteropServices.Marshal.Release(rawDxgiDevice);
             return CanvasDevice.CreateFromDirect3D11Device(winrtDevice);
         }
         catch (Exception)

@@ -296,6 +296,7 @@ public sealed partial class MainWindow
     // Records the label of each shader filter that has been built.
     private void ReportShaderFilter(string label, bool ready, string failure)
     {
+        if (!ready) return;
         lock (_shaderFiltersReported)
         {
             _shaderFiltersReported.Add(label);
@@ -403,11 +404,13 @@ public sealed partial class MainWindow
             // block.
             if (nativeWasRunning) StopNativePreview();
             CrashHandler.MarkStage("rebuild: dispose");
+            bool rebuilt = false;
             try
             {
                 ResetRenderPipeline();
                 CrashHandler.MarkStage("rebuild: rebuild targets");
                 EnsureRenderTargets();
+                rebuilt = true;
             }
             catch (Exception)
             {
@@ -420,8 +423,8 @@ public sealed partial class MainWindow
                 StartConverterThread();
                 if (nativeWasRunning) StartNativePreview();
                 _pipelineRebuildPending = false;
-                // The retry count is reset once a rebuild has actually run.
-                _rebuildRetries = 0;
+                // The retry count is reset once a rebuild has worked; a failed one is tried again.
+                if (rebuilt) _rebuildRetries = 0; else RetryRebuildAsync();
             }
             // Timestamp ticks converted to milliseconds. Only the worst case is kept.
             double spent = (Stopwatch.GetTimestamp() - started) * 1000.0 / Stopwatch.Frequency;
@@ -737,8 +740,8 @@ public sealed partial class MainWindow
                 // The card width plus its right margin plus 8, in physical pixels. A 400-wide card
                 // with a 16 margin at scale 1.5 clips 636 pixels.
                 int rightClip = (int)Math.Round((cardWidth + SettingsCard.Margin.Right + 8) * scale);
-                // The width never drops below StripReturnMs.
-                targetWidth = Math.Max(StripReturnMs, w - rightClip);
+                // The width never drops below 360 pixels.
+                targetWidth = Math.Max(360, w - rightClip);
             }
         }
 

@@ -120,7 +120,7 @@ namespace Playthru
         private readonly float[] _denoiseValues = new float[2];
         private readonly float[] _edgeAaValues = new float[2];
         private readonly float[] _colorGradeValues = new float[3];
-        /// <summary>Dedupe for the one-shot per-shader failure reports.</summary>
+        /// <summary>Labels of the shader filters that have been built.</summary>
         private readonly HashSet<string> _shaderFiltersReported =
             new HashSet<string>(StringComparer.Ordinal);
         private string _antiAliasingChainDetail = string.Empty;

@@ -659,11 +659,11 @@ public sealed partial class MainWindow : Window
                 + "   canary worst " + _canaryWorstMs.ToString("0.0")
                 + "ms  over 5ms " + _canaryLateCount,
             // Garbage-collector load.
-            "GC\ngen2 " + gen2Delta + "  pause " + pauseDeltaMs.ToString("0.0")
+            "GC    gen2 " + gen2Delta + "  pause " + pauseDeltaMs.ToString("0.0")
                 + "ms  alloc " + allocMBps.ToString("0.0")
                 + "MB  heap " + gcHeapMb.ToString("0") + "MB  ws " + workingSetMb.ToString("0")
                 + "MB  load " + memLoadGb.ToString("0.0") + "/" + memTotalGb.ToString("0.0") + "GB",
-            "UI\ntick " + worstStatsTickMs.ToString("0.0")
+            "UI    tick " + worstStatsTickMs.ToString("0.0")
                 + "  late " + worstStatsTickLateMs.ToString("0.0")
                 + "  safety " + worstSafetyTickMs.ToString("0.0")
                 + "   |  upd " + worstStatsUpdateMs.ToString("0.0")

@@ -922,6 +922,8 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
                 return null;
             }
             _bgraSurfaces[slot] = MarshalInterface<IDirect3DSurface>.FromAbi(surfacePointer);
+            // The wrapper holds its own reference; the one the native call returned is ours to release.
+            Marshal.Release(surfacePointer);
             return _bgraSurfaces[slot];
         }
         catch (Exception ex)
@@ -995,7 +997,10 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
         if (_bgraSurfaces is not null)
         {
             for (var i = 0; i < _bgraSurfaces.Length; i++)
+            {
+                _bgraSurfaces[i]?.Dispose();
                 _bgraSurfaces[i] = null;
+            }
             _bgraSurfaces = null;
         }
 

@@ -191,9 +191,9 @@ namespace Playthru
             if (_chain is null || _chain3 is null || _retired) { return null; }
             try
             {
-                // With FlipDiscard the buffer to draw into rotates, so the index is read anew on
-                // every call.
-                return _chain.GetBuffer<Vortice.Direct3D11.ID3D11Texture2D>(_chain3.CurrentBackBufferIndex);
+                // With FlipDiscard the buffers rotate, but a D3D11 device can only reach buffer 0,
+                // which is always the one to draw into.
+                return _chain.GetBuffer<Vortice.Direct3D11.ID3D11Texture2D>(0);
             }
             catch (Exception) { return null; }
         }
@@ -301,8 +301,8 @@ namespace Playthru
                 _chain = factory.CreateSwapChainForComposition(device, description);
                 if (_chain is null) { failure = "CreateSwapChainForComposition returned nothing."; return false; }
             }
-            // Needed for CurrentBackBufferIndex; Create fails by exception if the interface is
-            // missing.
+            // GetBackBuffer hands out buffers only while this is held; Create fails by exception if
+            // the interface is missing.
             _chain3 = _chain.QueryInterface<IDXGISwapChain3>();
             Device = device;
             Width = width;

@@ -117,9 +117,10 @@ namespace Playthru
                 return null;
             }
 
+            PixelShaderEffect? effect = null;
             try
             {
-                var effect = new PixelShaderEffect(bytecode)
+                effect = new PixelShaderEffect(bytecode)
                 {
                     // The shader samples its source around its own position, at most one texel away.
                     Source1Interpolation = CanvasImageInterpolation.Linear,
@@ -154,6 +155,7 @@ namespace Playthru
             }
             catch (Exception exception)
             {
+                effect?.Dispose();
                 failure = name + ": " + exception.Message;
                 return null;
             }
