@@ -203,7 +203,9 @@ namespace Playthru
                 return;
 
             SoftwareBitmap? sourceBitmap = videoFrame.SoftwareBitmap;
-            if (sourceBitmap == null && videoFrame.Direct3DSurface != null)
+            // A copy made from a GPU surface belongs to this handler and is disposed below.
+            bool ownsSource = sourceBitmap == null && videoFrame.Direct3DSurface != null;
+            if (ownsSource)
             {
                 // GPU frames carry no software bitmap; copy the surface first
                 sourceBitmap = await SoftwareBitmap.CreateCopyFromSurfaceAsync(
@@ -232,15 +234,18 @@ namespace Playthru
                             canvasDevice,
                             softwareBitmap);
 
-                    // The previous bitmap is disposed before being replaced, so only the newest
-                    // frame is held.
-                    latestCanvasBitmap?.Dispose();
-                    latestCanvasBitmap = canvasBmp;
+                    // The previous bitmap is disposed as it is replaced, so only the newest frame
+                    // is held, even when two frame events overlap.
+                    System.Threading.Interlocked.Exchange(ref latestCanvasBitmap, canvasBmp)?.Dispose();
                 }
             }
             catch
             {
                 // ignore conversion errors
+            }
+            finally
+            {
+                if (ownsSource) sourceBitmap.Dispose();
             }
         }
 
@@ -273,58 +278,76 @@ namespace Playthru
             }
 
             selectedVideoDevice = devices[selectedIndex];
-            await StartVideoCaptureAsync(selectedVideoDevice);
+            // A camera that is in use, refused or without a colour source leaves the window
+            // without video instead of ending the program.
+            try
+            {
+                await StartVideoCaptureAsync(selectedVideoDevice);
+            }
+            catch (Exception)
+            {
+                // no video from this device
+            }
         }
 
         private async Task<bool> StartVideoCaptureAsync(DeviceInformation device)
         {
             var capture = new Windows.Media.Capture.MediaCapture();
-
-            var settings = new MediaCaptureInitializationSettings
+            try
             {
-                VideoDeviceId = device.Id,
-                StreamingCaptureMode = StreamingCaptureMode.Video,
-                MemoryPreference = MediaCaptureMemoryPreference.Auto,
-                MediaCategory = MediaCategory.Communications,
-                AudioProcessing = Windows.Media.AudioProcessing.Default
-            };
-
-            await capture.InitializeAsync(settings);
-
-            MediaFrameSource? frameSource = null;
-            foreach (var source in capture.FrameSources.Values)
-            {
-                // The first color VideoRecord source is used; depth, infrared and preview sources
-                // are passed over.
-                if (source.Info.MediaStreamType == MediaStreamType.VideoRecord &&
-                    source.Info.SourceKind == MediaFrameSourceKind.Color)
+                var settings = new MediaCaptureInitializationSettings
                 {
-                    frameSource = source;
-                    break;
+                    VideoDeviceId = device.Id,
+                    StreamingCaptureMode = StreamingCaptureMode.Video,
+                    MemoryPreference = MediaCaptureMemoryPreference.Auto,
+                    MediaCategory = MediaCategory.Communications,
+                    AudioProcessing = Windows.Media.AudioProcessing.Default
+                };
+
+                await capture.InitializeAsync(settings);
+
+                MediaFrameSource? frameSource = null;
+                foreach (var source in capture.FrameSources.Values)
+                {
+                    // The first color VideoRecord source is used; depth, infrared and preview sources
+                    // are passed over.
+                    if (source.Info.MediaStreamType == MediaStreamType.VideoRecord &&
+                        source.Info.SourceKind == MediaFrameSourceKind.Color)
+                    {
+                        frameSource = source;
+                        break;
+                    }
                 }
+
+                if (frameSource == null)
+                    throw new InvalidOperationException("No color frame source found for this device.");
+
+                // NV12 is preferred, then BGRA8. If neither is offered, the source keeps its current
+                // format, and the frame handler converts whatever arrives to BGRA8.
+                var format =
+                    FindFormat(frameSource, MediaEncodingSubtypes.Nv12) ??
+                    FindFormat(frameSource, MediaEncodingSubtypes.Bgra8);
+
+                if (format != null)
+                    await frameSource.SetFormatAsync(format);
+
+                var reader = await capture.CreateFrameReaderAsync(frameSource);
+
+                // mediaCapture is set only after the reader exists. A failed initialize leaves the
+                // field null, so a later start is not blocked.
+                mediaCapture = capture;
+                // The handler is attached before StartAsync so the first frames are not missed.
+                BindFrameReader(reader);
+
+                return await reader.StartAsync() == MediaFrameReaderStartStatus.Success;
             }
-
-            if (frameSource == null)
-                throw new InvalidOperationException("No color frame source found for this device.");
-
-            // NV12 is preferred, then BGRA8. If neither is offered, the source keeps its current
-            // format, and the frame handler converts whatever arrives to BGRA8.
-            var format =
-                FindFormat(frameSource, MediaEncodingSubtypes.Nv12) ??
-                FindFormat(frameSource, MediaEncodingSubtypes.Bgra8);
-
-            if (format != null)
-                await frameSource.SetFormatAsync(format);
-
-            var reader = await capture.CreateFrameReaderAsync(frameSource);
-
-            // mediaCapture is set only after the reader exists. A failed initialize leaves the
-            // field null, so a later start is not blocked.
-            mediaCapture = capture;
-            // The handler is attached before StartAsync so the first frames are not missed.
-            BindFrameReader(reader);
-
-            return await reader.StartAsync() == MediaFrameReaderStartStatus.Success;
+            catch (Exception)
+            {
+                // A capture that never reached the field is released here; the caller still
+                // sees the failure.
+                if (!ReferenceEquals(mediaCapture, capture)) capture.Dispose();
+                throw;
+            }
         }
 
         /// <summary>
@@ -435,8 +458,16 @@ namespace Playthru
             // dispose everything from first camera cleanly
             await StopCaptureAsync();
 
-            // now start capture for the chosen device
-            await StartVideoCaptureAsync(device);
+            // now start capture for the chosen device; a device that cannot be opened leaves no
+            // video instead of ending the program
+            try
+            {
+                await StartVideoCaptureAsync(device);
+            }
+            catch (Exception)
+            {
+                // no video from this device
+            }
         }
 
         // AUDIO OUTPUT COMBO CHANGED
