@@ -338,7 +338,7 @@ public sealed partial class MainWindow
         long acquireStart = Stopwatch.GetTimestamp();
         long drawStart = 0;
         // Clearing the chain and acquiring the session are timed together as the acquire cost.
-        using (var ds = _swapChain.CreateDrawingSession(Color.FromArgb(255, MenuReadout, MenuReadout, MenuSynthetic)))
+        using (var ds = _swapChain.CreateDrawingSession(Color.FromArgb(255, 12, 12, 18)))
         {
             _lastAcquireMs = (Stopwatch.GetTimestamp() - acquireStart) * 1000.0 / Stopwatch.Frequency;
 
@@ -657,9 +657,9 @@ public sealed partial class MainWindow
         long waitStart = Stopwatch.GetTimestamp();
         if (shouldRebuild)
         {
-            // A rebuild waits up to MenuCheckUpdates ms for the lock; a DPI or device refresh
+            // A rebuild waits up to 30 ms for the lock; a DPI or device refresh
             // waits only 5 ms. Both count a skip and retry on a later call.
-            if (!Monitor.TryEnter(_drawLock, MenuCheckUpdates))
+            if (!Monitor.TryEnter(_drawLock, 30))
             {
                 Interlocked.Increment(ref _ensureSkips);
                 return;

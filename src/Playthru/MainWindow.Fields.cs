@@ -331,16 +331,7 @@ namespace Playthru
         private double _wstVblankMs;
         private double _wstVideoMs;
 
-        // Constants. The Menu* values are the command ids of ShowContextMenuOnVideo (CmdBlur ...).
-        private const int MenuBlur = 10;
-        private const int MenuDarken = 11;
-        private const int MenuReadout = 12;
-        private const int MenuXamlMetrics = 14;
-        private const int MenuSynthetic = 18;
-        private const int MenuStages = 24;
-        private const int MenuCheckUpdates = 30;
-        private const int MenuResetSettings = 31;
-        private const int MenuCopyDiagnostics = 32;
+        // Constants.
         private const int MenuPreviewIntervalMs = 200;
         private const int ProbeRunLength = 64;
         private const double BannerFadeInSeconds = 0.3;

@@ -71,7 +71,7 @@ public sealed partial class MainWindow
         var primary = (SolidColorBrush)RootGrid.Resources["TextPrimaryBrush"];
         var secondary = (SolidColorBrush)RootGrid.Resources["TextSecondaryBrush"];
         var panel = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0x2B, 0x2B, 0x38));
-        var done = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, (byte)MenuResetSettings, (byte)MenuResetSettings, 0x2A));
+        var done = new SolidColorBrush(Windows.UI.Color.FromArgb(0xFF, 0x1F, 0x1F, 0x2A));
 
         StyleStep(StepBadge1, StepBadgeText1, StepLabel1, 1, step, accent, primary, secondary, done, panel);
         StyleStep(StepBadge2, StepBadgeText2, StepLabel2, 2, step, accent, primary, secondary, done, panel);
@@ -125,7 +125,7 @@ public sealed partial class MainWindow
 
         var slide = new DoubleAnimation
         {
-            From = MenuXamlMetrics,
+            From = 14,
             To = 0,
             Duration = TimeSpan.FromMilliseconds(240),
             EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut }
@@ -154,7 +154,7 @@ public sealed partial class MainWindow
         AnimateSettingsTransition(opening: true);
         RefreshPresetList();
         PositionVideoWindow();
-        BeginWindowSettle(MenuCheckUpdates);
+        BeginWindowSettle();
     }
 
     private void ToggleSettingsOverlay()
@@ -172,7 +172,7 @@ public sealed partial class MainWindow
     private void FitSettingsCard()
     {
         double availableHeight = RootGrid.ActualHeight - 80;
-        SettingsScroll.MaxHeight = availableHeight < MenuPreviewIntervalMs ? MenuPreviewIntervalMs : availableHeight;
+        SettingsScroll.MaxHeight = availableHeight < 200 ? 200 : availableHeight;
     }
 
     private void ShowUpdatedNotice()
@@ -324,7 +324,7 @@ public sealed partial class MainWindow
             {
                 Text = MatrixGlyphs[random.Next(MatrixGlyphs.Length)].ToString(),
                 FontFamily = new FontFamily("Consolas"),
-                FontSize = MenuDarken + random.Next(6),
+                FontSize = 11 + random.Next(6),
                 Foreground = new SolidColorBrush(MatrixColors[random.Next(MatrixColors.Length)]),
                 Opacity = 0
             };
@@ -343,7 +343,7 @@ public sealed partial class MainWindow
             return;
         }
 
-        var random = new Random(MenuResetSettings + _matrixGlyphCursor);
+        var random = new Random(31 + _matrixGlyphCursor);
         _matrixGlyphCursor = (_matrixGlyphCursor + 7) % 29;
         int glyphMs = ms + MatrixTailMs;
         foreach (TextBlock glyph in _matrixGlyphs)

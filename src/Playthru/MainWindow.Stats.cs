@@ -786,7 +786,7 @@ public sealed partial class MainWindow : Window
         // The box assumes a monospace font of about 7 px per character and 17 px per line. It is
         // never narrower than 132 characters. For example, 132 × 7 + 24 = 948 px.
         float boxWidth = Math.Max(maxLen, 132) * 7.0f + 24;
-        float boxHeight = Math.Max(lines.Length, MenuStages) * 17.0f + 24;
+        float boxHeight = Math.Max(lines.Length, 24) * 17.0f + 24;
 
         // Only ever grow the box.
         if (boxWidth > _statsBoxWidth)
@@ -799,7 +799,7 @@ public sealed partial class MainWindow : Window
         }
 
         Rect statsBox = new(14, 14, _statsBoxWidth, _statsBoxHeight);
-        ds.FillRectangle(statsBox, Windows.UI.Color.FromArgb(0xE0, (byte)MenuBlur, (byte)MenuBlur, (byte)MenuSynthetic));
+        ds.FillRectangle(statsBox, Windows.UI.Color.FromArgb(0xE0, 10, 10, 18));
         ds.DrawRectangle(
             statsBox,
             Windows.UI.Color.FromArgb(0xFF, 0x28, 0x44, 0x5F),

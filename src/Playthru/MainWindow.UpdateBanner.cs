@@ -170,7 +170,7 @@ public sealed partial class MainWindow : Window
             UpdateBanner.Opacity = 0;
             UpdateBanner.Visibility = Visibility.Visible;
         }
-        BeginWindowSettle(MenuCheckUpdates);
+        BeginWindowSettle();
         var fade = new Storyboard();
         var opacity = new DoubleAnimation
         {
@@ -222,7 +222,7 @@ public sealed partial class MainWindow : Window
         float width = measured.Length * 7.5f + 32f;
         float left = Math.Max(14f, (surfaceWidth - width) / 2f);
         var bounds = new Windows.Foundation.Rect(left, 14f, width, 38f);
-        ds.FillRectangle(bounds, Windows.UI.Color.FromArgb(235, (byte)MenuBlur, (byte)MenuBlur, (byte)MenuSynthetic));
+        ds.FillRectangle(bounds, Windows.UI.Color.FromArgb(235, 10, 10, 18));
         ds.DrawRectangle(bounds, Windows.UI.Color.FromArgb(255, 124, 92, 252), 1f);
         ds.DrawText(drawn, left + 16f, 24.5f,
             Windows.UI.Color.FromArgb(255, 226, 235, 243), _noticeTextFormat);

@@ -717,7 +717,7 @@ public sealed partial class MainWindow
             return;
         _orbPurple = CreateOrb(sender, Windows.UI.Color.FromArgb(255, 124, 92, 252));
         _orbTeal = CreateOrb(sender, Windows.UI.Color.FromArgb(255, 46, 196, 182));
-        _orbBlue = CreateOrb(sender, Windows.UI.Color.FromArgb(255, (byte)ProbeRunLength, 120, 242));
+        _orbBlue = CreateOrb(sender, Windows.UI.Color.FromArgb(255, 64, 120, 242));
     }
 
     private CanvasRenderTarget CreateOrb(CanvasControl sender, Windows.UI.Color color)
@@ -870,7 +870,7 @@ public sealed partial class MainWindow
     private void DrawOrbitRing(CanvasDrawingSession ds, double t, float cx, float cy, float iconSize)
     {
         float ringRadius = iconSize * 0.78f;
-        ds.DrawCircle(cx, cy, ringRadius, Windows.UI.Color.FromArgb((byte)ProbeRunLength, 150, 150, 180), 1.4f);
+        ds.DrawCircle(cx, cy, ringRadius, Windows.UI.Color.FromArgb(64, 150, 150, 180), 1.4f);
 
         // Three dots evenly spaced, orbiting continuously, slightly beyond the icon.
         for (int dot = 0; dot < 3; dot++)
@@ -919,7 +919,7 @@ public sealed partial class MainWindow
         float barY = h - 52f;
         float filled = barWidth * progress;
 
-        ds.FillRectangle(new Rect(barX, barY, barWidth, 3), Windows.UI.Color.FromArgb(44, (byte)ProbeRunLength, (byte)ProbeRunLength, 84));
+        ds.FillRectangle(new Rect(barX, barY, barWidth, 3), Windows.UI.Color.FromArgb(44, 64, 64, 84));
         ds.FillRectangle(new Rect(barX, barY, filled, 3), Windows.UI.Color.FromArgb(255, 124, 92, 252));
     }
 

@@ -325,7 +325,7 @@ namespace Playthru
             // retries render target setup and re-signals the render loop while a request is still
             // pending, covering a wake that was missed.
             _renderSafetyTimer = _dispatcherQueue.CreateTimer();
-            _renderSafetyTimer.Interval = TimeSpan.FromMilliseconds(ThrownFailureHealMs);
+            _renderSafetyTimer.Interval = TimeSpan.FromMilliseconds(250);
             _renderSafetyTimer.IsRepeating = true;
             _renderSafetyTimer.Tick += (s, e) =>
             {
@@ -376,7 +376,7 @@ namespace Playthru
             {
                 FitSettingsCard();
                 PositionVideoWindow();
-                BeginWindowSettle(MenuBlur);
+                BeginWindowSettle(10);
             };
 
             if (!CaptureOnlyMode)
@@ -523,7 +523,7 @@ namespace Playthru
                 _isFullScreen = false;
             }
             ApplyTopmostState();
-            BeginWindowSettle(MenuCheckUpdates);
+            BeginWindowSettle();
             BeginVideoEase(420, true, fromWidth, fromHeight);
         }
 

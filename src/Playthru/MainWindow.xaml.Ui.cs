@@ -548,7 +548,7 @@ namespace Playthru
                     output.Init(tone);
                     output.Play();
                     // Awaited, so the UI thread stays free while the tone plays.
-                    await Task.Delay(MatrixTailMs);
+                    await Task.Delay(600);
                     output.Stop();
                     SetStatus(AudioOutputStatusText, "Tone played. Did you hear it?", MainWindow.StatusKind.Ok);
                 }
