@@ -33,7 +33,7 @@ namespace Playthru
         /// Stored as text; pass through AntiAliasingModes.Normalise before use, since an unknown
         /// value counts as Off.
         /// </summary>
-        public string AntiAliasing { get; set; } = "Off";
+        public string AntiAliasing { get; set; } = AntiAliasingModes.Off;
         public double SmaaStrength { get; set; } = 150;
         public double Volume { get; set; } = 100.0;
         public bool HasCompletedSetup { get; set; } = false;
@@ -85,7 +85,7 @@ namespace Playthru
         /// default to 0.
         /// </summary>
         public double Saturation { get; set; } = 100;
-        public string AntiAliasing { get; set; } = "Off";
+        public string AntiAliasing { get; set; } = AntiAliasingModes.Off;
         /// <summary>
         /// Defaults to 1.
         /// </summary>

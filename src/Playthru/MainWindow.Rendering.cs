@@ -44,7 +44,7 @@ public sealed partial class MainWindow
         bool sharpen = _sharpen > 0f;
         bool saturate = _saturation != 1f || _vibrance != 0f;
         bool contrast = _contrast != 0f;
-        bool smaa = AntiAliasingModes.Normalise(_appSettings.AntiAliasing) == "SMAA";
+        bool smaa = AntiAliasingModes.Normalise(_appSettings.AntiAliasing) == AntiAliasingModes.Smaa;
         // Maps the percentage setting to a multiplier held in 0.5..3.0: 150 gives 1.5, 20 is
         // raised to 0.5 and 400 is capped at 3.0. It is refreshed every frame so SetStrength below
         // always sees the current value.

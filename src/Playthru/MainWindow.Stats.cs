@@ -236,7 +236,7 @@ public sealed partial class MainWindow : Window
         // The ring has four slots. The write slot moves on only after a successful conversion, so
         // a failed frame is retried into the same slot. For example, slot 3 becomes (3 + 1) % 4 =
         // 0.
-        _converterWriteSlot = (slot + 1) % 4;
+        _converterWriteSlot = (slot + 1) % Nv12ToBgraConverter.SlotCount;
         // The slot is published only after the conversion has finished under the device lock.
         // SelectDrawSlot therefore reads a slot whose contents are complete.
         Volatile.Write(ref _newestConvertedSlot, slot);

@@ -75,8 +75,8 @@ namespace Playthru
         /// <summary>
         /// The bitmaps and surfaces are parallel by slot index.
         /// </summary>
-        private readonly CanvasBitmap[] _feedBitmaps = new CanvasBitmap[4];
-        private readonly IDirect3DSurface[] _feedBitmapSurfaces = new IDirect3DSurface[4];
+        private readonly CanvasBitmap[] _feedBitmaps = new CanvasBitmap[Nv12ToBgraConverter.SlotCount];
+        private readonly IDirect3DSurface[] _feedBitmapSurfaces = new IDirect3DSurface[Nv12ToBgraConverter.SlotCount];
 
         /// <summary>
         /// The converted slot last drawn to the window, or -1 when none has been
@@ -187,8 +187,8 @@ namespace Playthru
         private string _lastVideoWindowShape = string.Empty;
         private string _lastVideoWindowState = string.Empty;
 
-        private int _drawRecoveryBackoffMs = 2000;
-        private int _feedRecoveryBackoffMs = 2000;
+        private int _drawRecoveryBackoffMs = RecoveryFastMs;
+        private int _feedRecoveryBackoffMs = RecoveryFastMs;
 
         public MainWindow()
         {
@@ -211,13 +211,13 @@ namespace Playthru
             // first install with neither shows no update notice.
             bool settingsExisted = SettingsService.Exists;
             _appSettings = SettingsService.Load();
-            bool sameVersion = string.Equals(_appSettings.LastRunVersion, "0.33", StringComparison.OrdinalIgnoreCase);
+            bool sameVersion = string.Equals(_appSettings.LastRunVersion, AppInfo.Version, StringComparison.OrdinalIgnoreCase);
             _justUpdated = !sameVersion && (settingsExisted || !string.IsNullOrEmpty(_appSettings.LastRunVersion));
             if (!sameVersion)
             {
                 // Stamping and saving at once means the next launch sees the same version and
                 // shows the notice only once per version.
-                _appSettings.LastRunVersion = "0.33";
+                _appSettings.LastRunVersion = AppInfo.Version;
                 SettingsService.Save(_appSettings);
             }
             ApplyDiscordPresenceSetting();
@@ -956,7 +956,7 @@ namespace Playthru
             _appSettings = new AppSettings();
             // The version is stamped on the fresh defaults so the next launch is not treated as an
             // update.
-            _appSettings.LastRunVersion = "0.33";
+            _appSettings.LastRunVersion = AppInfo.Version;
             SettingsService.Save(_appSettings);
             LoadDevicesAsync();
             ShowMenuOverlay();

@@ -20,9 +20,9 @@ namespace Playthru
             // Compared against "Off" and "SMAA"; any other normalised value is shown as edge AA.
             string mode = AntiAliasingModes.Normalise(_appSettings.AntiAliasing);
             string state = DetailReading();
-            if (mode == "Off")
+            if (mode == AntiAliasingModes.Off)
                 SetStatus(AntiAliasingStatusText, "Off." + state, MainWindow.StatusKind.Neutral);
-            else if (mode == "SMAA")
+            else if (mode == AntiAliasingModes.Smaa)
             {
                 // 0 means building and 2 means the chain failed to load; every other value is
                 // shown as ready.

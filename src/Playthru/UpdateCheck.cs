@@ -33,7 +33,7 @@ internal static class UpdateCheck
             // update.
             using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(8) };
             http.DefaultRequestHeaders.CacheControl = new CacheControlHeaderValue { NoCache = true };
-            http.DefaultRequestHeaders.UserAgent.ParseAdd("Playthru/0.33");
+            http.DefaultRequestHeaders.UserAgent.ParseAdd("Playthru/" + AppInfo.Version);
             var html = await http.GetStringAsync("https://downloads.example/").ConfigureAwait(false);
             return Parse(html);
         }
@@ -47,7 +47,7 @@ internal static class UpdateCheck
     {
         var version = ReadSiteVersion(html);
         // Only a strictly newer site version counts; equal or older returns null.
-        if (version is null || Compare(version, "0.33") <= 0)
+        if (version is null || Compare(version, AppInfo.Version) <= 0)
             return null;
 
         return new UpdateInfo(version, ReadDownloadUrl(html, version));
