@@ -26,7 +26,7 @@ internal sealed class AmbientPass : IDisposable
 
     private bool _upscaleWorked;
 
-    private int _next;
+    private int _newest;
     private int _queuedFrames;
     private int _busyStreak;
     private int _skips;
@@ -176,7 +176,7 @@ internal sealed class AmbientPass : IDisposable
             _height = height;
             _targetWidth = targetW;
             _targetHeight = targetH;
-            _next = 0;
+            _newest = 0;
             _queuedFrames = 0;
             _busyStreak = 0;
             _emptyChecked = false;
@@ -216,9 +216,9 @@ internal sealed class AmbientPass : IDisposable
         }
         LastBlitMs = blit;
 
-        // Advance the ring first, so _next always names the slot that was written last.
-        _next = (_next + 1) % staging.Length;
-        context.CopyResource(staging[_next], source);
+        // Advance the ring first, so _newest always names the slot that was written last.
+        _newest = (_newest + 1) % staging.Length;
+        context.CopyResource(staging[_newest], source);
         _queuedFrames = _queuedFrames + 1;
 
         // Nothing is read until every slot has been filled once, so the first two frames return
@@ -227,8 +227,8 @@ internal sealed class AmbientPass : IDisposable
 
         long start = System.Diagnostics.Stopwatch.GetTimestamp();
 
-        // The slot after _next is the oldest copy in the ring.
-        bool ok = ReadBack(context, staging[(_next + 1) % staging.Length]);
+        // The slot after _newest is the oldest copy in the ring.
+        bool ok = ReadBack(context, staging[(_newest + 1) % staging.Length]);
 
         LastReadMs = MsSince(start);
 
@@ -414,7 +414,7 @@ internal sealed class AmbientPass : IDisposable
         _width = _height = 0;
         _targetWidth = _targetHeight = 0;
         _queuedFrames = 0;
-        _next = 0;
+        _newest = 0;
         _busyStreak = 0;
         _emptyChecked = false;
         _upscaleWorked = false;

@@ -497,7 +497,7 @@ public sealed partial class MainWindow
         }
         _lastFrameDraw = "d2d";
         long colorFxStart = Stopwatch.GetTimestamp();
-        ICanvasImage feedTextureImage = ApplyColorEffects(frameBitmap);
+        ICanvasImage filteredImage = ApplyColorEffects(frameBitmap);
         _lastColorFxMs = (Stopwatch.GetTimestamp() - colorFxStart) * 1000.0 / Stopwatch.Frequency;
 
         // Black background; the ambient pass draws its backdrop under the video in this same session.
@@ -522,7 +522,7 @@ public sealed partial class MainWindow
                 else if (!_diagRawChain)
                 {
                     // Fallback: build the ambient backdrop from the filtered frame image.
-                    DrawAmbientBackground(ds, feedTextureImage, size, canvas);
+                    DrawAmbientBackground(ds, filteredImage, size, canvas);
                     _lastAmbientDraw = "graph";
                 }
                 else
@@ -547,7 +547,7 @@ public sealed partial class MainWindow
             var dest = new Rect((_swapChainW - dw) / 2f, (_swapChainH - dh) / 2f, dw, dh);
             var src = new Rect(0, 0, size.Width, size.Height);
             long videoStart = Stopwatch.GetTimestamp();
-            ds.DrawImage(feedTextureImage, dest, src, 1.0f,
+            ds.DrawImage(filteredImage, dest, src, 1.0f,
                 CheapVideoScale ? CanvasImageInterpolation.Linear : CanvasImageInterpolation.HighQualityCubic);
             _lastVideoMs = (Stopwatch.GetTimestamp() - videoStart) * 1000.0 / Stopwatch.Frequency;
 
@@ -640,12 +640,12 @@ public sealed partial class MainWindow
         // A missing raw surface is retried at most twice a second, not every present tick.
         if (rawSurfaceMissing)
         {
-            long sinceTry = Stopwatch.GetTimestamp();
-            if ((sinceTry - _lastRawSurfaceTryTicks) * 1000.0 / Stopwatch.Frequency < 500)
+            long now = Stopwatch.GetTimestamp();
+            if ((now - _lastRawSurfaceTryTicks) * 1000.0 / Stopwatch.Frequency < 500)
             {
                 return;
             }
-            _lastRawSurfaceTryTicks = sinceTry;
+            _lastRawSurfaceTryTicks = now;
         }
         if (!createNew && !deviceChanged && !shouldUpgradeDevice && !dpiChanged && !sizeChanged && !rawSurfaceMissing)
         {
@@ -941,18 +941,18 @@ public sealed partial class MainWindow
         try
         {
             using var dxgiDevice = d3dDevice.QueryInterface<Vortice.DXGI.IDXGIDevice>();
-            nint rawDxgiDevice;
+            nint devicePtr;
             // Win2D needs the WinRT device wrapper, made from the DXGI interface of the Direct3D
             // device.
-            int hr = CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice.NativePointer, out rawDxgiDevice);
-            if (hr < 0 || rawDxgiDevice == IntPtr.Zero)
+            int hr = CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice.NativePointer, out devicePtr);
+            if (hr < 0 || devicePtr == IntPtr.Zero)
             {
                 return null;
             }
             var winrtDevice = WinRT.MarshalInterface<Windows.Graphics.DirectX.Direct3D11.IDirect3DDevice>
-                .FromAbi(rawDxgiDevice);
+                .FromAbi(devicePtr);
             // The wrapper holds its own reference; the one the native call returned is released.
-            System.Runtime.InteropServices.Marshal.Release(rawDxgiDevice);
+            System.Runtime.InteropServices.Marshal.Release(devicePtr);
             return CanvasDevice.CreateFromDirect3D11Device(winrtDevice);
         }
         catch (Exception)

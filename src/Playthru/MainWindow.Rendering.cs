@@ -179,9 +179,9 @@ public sealed partial class MainWindow
             // anti-aliasing last. Each stage takes the previous output as its input.
             if (denoise && _denoiseFilter is not null)
             {
-                (float denoiseSigma, float denoiseDenominator) = ShaderFilters.DenoiseConstants(
+                (float denoiseSigma, float denoiseStrength) = ShaderFilters.DenoiseConstants(
                     _appSettings.NoiseReduction);
-                _denoiseValues[0] = denoiseSigma; _denoiseValues[1] = denoiseDenominator;
+                _denoiseValues[0] = denoiseSigma; _denoiseValues[1] = denoiseStrength;
                 current = _denoiseFilter.Apply(current, DenoiseConstants, _denoiseValues, 2);
                 names.Append(" denoise");
             }
@@ -243,9 +243,9 @@ public sealed partial class MainWindow
             // Between rebuilds the constants still have to reach the shaders.
             if (denoise && _denoiseFilter is not null)
             {
-                (float denoiseSigma, float denoiseDenominator) = ShaderFilters.DenoiseConstants(
+                (float denoiseSigma, float denoiseStrength) = ShaderFilters.DenoiseConstants(
                     _appSettings.NoiseReduction);
-                _denoiseValues[0] = denoiseSigma; _denoiseValues[1] = denoiseDenominator;
+                _denoiseValues[0] = denoiseSigma; _denoiseValues[1] = denoiseStrength;
                 // A null source here only refreshes the constants. The graph linked earlier stays
                 // in place.
                 _denoiseFilter.Apply(null, DenoiseConstants, _denoiseValues, 2);

@@ -451,12 +451,12 @@ public sealed partial class MainWindow : Window
         double arrivalEverMs = _arrivalWorstEverMs;
 
         int arrivalSamples = _arrivalIntervalCount;
-        double arrivalMean = _arrivalIntervalSumMs;
+        double arrivalSum = _arrivalIntervalSumMs;
         double arrivalSq = _arrivalIntervalSumSqMs;
         _arrivalIntervalSumMs = 0;
         _arrivalIntervalSumSqMs = 0;
         _arrivalIntervalCount = 0;
-        double arrivalAvg = arrivalSamples > 0 ? arrivalMean / arrivalSamples : 0;
+        double arrivalAvg = arrivalSamples > 0 ? arrivalSum / arrivalSamples : 0;
         // Jitter = std deviation of the frame arrival intervals;
         // source Hz = how fast new frames arrived.
         double arrivalVariance = arrivalSamples > 1

@@ -133,8 +133,8 @@ namespace Playthru
             BuildContextMenu();
 
             FeedPanel = new CanvasSwapChainPanel();
-            FeedPanel.DoubleTapped += BlurCanvas_DoubleTapped;
-            FeedPanel.RightTapped += BlurCanvas_RightTapped;
+            FeedPanel.DoubleTapped += FeedPanel_DoubleTapped;
+            FeedPanel.RightTapped += FeedPanel_RightTapped;
 
             StatsText = new TextBlock();
             StatsOverlay = new Border { Child = StatsText };

@@ -682,15 +682,15 @@ public sealed partial class MainWindow
         // with traveling dots.
         float iconSize = Math.Max(56f, Math.Min(centerX, centerY) * 0.3f);
         // The icon centre sits 30% of the icon size above the view centre. At 1920x1080, iconSize
-        // = max(56, 540 × 0.3) = 162 and controlY = 540 − 48.6 = 491.4.
-        float controlY = centerY - (iconSize * 0.30f);
+        // = max(56, 540 × 0.3) = 162 and iconCenterY = 540 − 48.6 = 491.4.
+        float iconCenterY = centerY - (iconSize * 0.30f);
         float iconX = centerX - iconSize / 2;
-        float iconY = controlY - iconSize / 2;
+        float iconY = iconCenterY - iconSize / 2;
         var iconBounds = new Rect(iconX, iconY, iconSize, iconSize);
 
-        DrawIconGlow(ds, t, centerX, controlY, iconSize);
-        DrawSpinningIcon(ds, centerX, controlY, iconBounds);
-        DrawOrbitRing(ds, t, centerX, controlY, iconSize);
+        DrawIconGlow(ds, t, centerX, iconCenterY, iconSize);
+        DrawSpinningIcon(ds, centerX, iconCenterY, iconBounds);
+        DrawOrbitRing(ds, t, centerX, iconCenterY, iconSize);
 
         using (var text = new CanvasTextFormat
         {
@@ -793,11 +793,11 @@ public sealed partial class MainWindow
         for (int i = 0; i < 40; i++)
         {
             // "% 1" keeps the fractional part, giving each particle a fixed, scattered column.
-            float phase = i * 137.631f * 0.618f % 1;
+            float baseX = i * 137.631f * 0.618f % 1;
             // Slow vertical drift, wrapping continuously.
             float y = ((i * 97.541f * 0.382f % 1) + (float)(t * (0.015 + 0.008 * (i % 4)))) % 1f;
             // The sway can push x up to 0.025 outside the 0–1 range.
-            float x = phase + 0.025f * (float)Math.Sin(t * 0.7 + i);
+            float x = baseX + 0.025f * (float)Math.Sin(t * 0.7 + i);
             float r = 1.0f + ((i % 3) * 0.8f);
             float twinkle = 0.5f + 0.5f * (float)Math.Sin(t * 2.2 + i * 1.7);
             // Opacity runs from 0.08 to 0.24, which is alpha 20 to 61.

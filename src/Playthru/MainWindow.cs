@@ -690,7 +690,7 @@ namespace Playthru
             PauseBackdropLoop(ref _menuBackdropPlayer);
         }
 
-        private void BlurCanvas_RightTapped(object sender, RightTappedRoutedEventArgs e)
+        private void FeedPanel_RightTapped(object sender, RightTappedRoutedEventArgs e)
         {
             if (sender is FrameworkElement element)
             {
@@ -700,7 +700,7 @@ namespace Playthru
             }
         }
 
-        private void BlurCanvas_DoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
+        private void FeedPanel_DoubleTapped(object sender, DoubleTappedRoutedEventArgs e)
         {
             if (_introPhase != IntroPhase.Hidden)
             {

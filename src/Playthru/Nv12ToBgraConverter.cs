@@ -162,7 +162,7 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
     public void SetDisplayColor(float saturationDelta, float contrast, float denoise, float sharpen)
     {
         if (!EnsureDisplayProcessor()) return;
-        LogFilterRanges();
+        ReadAllFilterRanges();
         SetFilter(VideoProcessorFilter.Saturation, saturationDelta, ref _filterSaturation);
         SetFilter(VideoProcessorFilter.Contrast, contrast, ref _filterContrast);
         SetFilter(VideoProcessorFilter.NoiseReduction, denoise, ref _filterDenoise);
@@ -236,13 +236,13 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
         }
     }
 
-    private bool _filterRangesLogged;
+    private bool _filterRangesRead;
 
     /// <summary>Read every filter's range once the display enumerator exists.</summary>
-    private void LogFilterRanges()
+    private void ReadAllFilterRanges()
     {
-        if (_filterRangesLogged) return;
-        _filterRangesLogged = true;
+        if (_filterRangesRead) return;
+        _filterRangesRead = true;
         foreach (var filter in new[] { VideoProcessorFilter.Saturation, VideoProcessorFilter.Contrast, VideoProcessorFilter.NoiseReduction, VideoProcessorFilter.EdgeEnhancement })
         {
             if (ReadFilterRange(filter, (int)filter)) _ = _filterRanges[(int)filter];
@@ -261,8 +261,8 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
         try
         {
             // The output side is sized for at least 3840x2160.
-            var easedWidth = Math.Max(_width, 3840);
-            var easedHeight = Math.Max(_height, 2160);
+            var outputWidth = Math.Max(_width, 3840);
+            var outputHeight = Math.Max(_height, 2160);
             _displayEnumerator ??= _videoDevice.CreateVideoProcessorEnumerator(new VideoProcessorContentDescription
             {
                 InputFrameFormat = VideoFrameFormat.Progressive,
@@ -270,8 +270,8 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
                 InputWidth = (uint)_width,
                 InputHeight = (uint)_height,
                 OutputFrameRate = new Rational(30, 1),
-                OutputWidth = (uint)easedWidth,
-                OutputHeight = (uint)easedHeight,
+                OutputWidth = (uint)outputWidth,
+                OutputHeight = (uint)outputHeight,
                 Usage = VideoUsage.PlaybackNormal,
             });
             _displayProcessor ??= _videoDevice.CreateVideoProcessor(_displayEnumerator, 0);
@@ -561,10 +561,10 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
                 InputSurface = _inputView
             };
 
-            var stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+            var start = System.Diagnostics.Stopwatch.GetTimestamp();
             var outputView = GetOrCreateBorrowedView(target);
             var result = _videoContext.VideoProcessorBlt(_processor, outputView, 0, 1, _ambientStreamArray);
-            blitMs = Elapsed(stopwatch);
+            blitMs = Elapsed(start);
 
             if (result.Failure)
             {
@@ -626,11 +626,11 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
             }
             _pixelBufferAsBuffer ??= _pixelBuffer.AsBuffer();
 
-            var stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+            var start = System.Diagnostics.Stopwatch.GetTimestamp();
             yuvBitmap.CopyToBuffer(_pixelBufferAsBuffer);
-            LastCopyMs = Elapsed(stopwatch);
+            LastCopyMs = Elapsed(start);
 
-            stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+            start = System.Diagnostics.Stopwatch.GetTimestamp();
             // This is a cheap change detector, not a full hash. It samples one byte in every 4096.
             // A 1920x1080 NV12 frame of 3,110,400 bytes is folded from 760 samples, so two frames
             // differing only between samples hash equal.
@@ -638,11 +638,11 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
             for (var i = 0; i < _pixelBuffer.Length; i += 4096)
                 hash = (hash ^ _pixelBuffer[i]) * 0x01000193u;
             LastFrameHash = hash;
-            LastHashMs = Elapsed(stopwatch);
+            LastHashMs = Elapsed(start);
 
-            stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+            start = System.Diagnostics.Stopwatch.GetTimestamp();
             Device!.ImmediateContext.UpdateSubresource<byte>(_pixelBuffer, _inputTexture!, 0, byteWidth, 0);
-            LastUploadMs = Elapsed(stopwatch);
+            LastUploadMs = Elapsed(start);
 
             // The colour space is pushed after the upload and only when range or matrix changed.
             // If the push throws, the flag stays set, so it is tried again on the next frame.
@@ -669,7 +669,7 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
 
         try
         {
-            var stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+            var start = System.Diagnostics.Stopwatch.GetTimestamp();
             // Conversion allocates a new bitmap every frame, which is released by the using. This
             // is the slower path.
             using var bgraBitmap = SoftwareBitmap.Convert(yuvBitmap, BitmapPixelFormat.Bgra8, BitmapAlphaMode.Premultiplied);
@@ -684,20 +684,20 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
             _cpuBgraBufferAsBuffer ??= _cpuBgraBuffer.AsBuffer();
 
             bgraBitmap.CopyToBuffer(_cpuBgraBufferAsBuffer);
-            LastCopyMs = Elapsed(stopwatch);
+            LastCopyMs = Elapsed(start);
 
-            stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+            start = System.Diagnostics.Stopwatch.GetTimestamp();
             var hash = 0x811C9DC5u; // FNV-1a
             for (var i = 0; i < _cpuBgraBuffer.Length; i += 4096)
                 hash = (hash ^ _cpuBgraBuffer[i]) * 0x01000193u;
             LastFrameHash = hash;
-            LastHashMs = Elapsed(stopwatch);
+            LastHashMs = Elapsed(start);
 
-            stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+            start = System.Diagnostics.Stopwatch.GetTimestamp();
             // The CPU result is written straight into the slot texture at 4 bytes per pixel. No
             // video processor is involved, so the blit time is reported as zero.
             Device.ImmediateContext.UpdateSubresource<byte>(_cpuBgraBuffer, _outputTextures[slot], 0, (uint)(_width * 4), 0);
-            LastUploadMs = Elapsed(stopwatch);
+            LastUploadMs = Elapsed(start);
             LastBltMs = 0;
             return true;
         }
@@ -715,7 +715,7 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
     /// </summary>
     private bool Blt(ID3D11VideoProcessorOutputView outputView)
     {
-        var stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+        var start = System.Diagnostics.Stopwatch.GetTimestamp();
 
         _streamArray ??= new VideoProcessorStream[1];
         _streamArray[0] = new VideoProcessorStream
@@ -725,7 +725,7 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
         };
 
         var result = _videoContext!.VideoProcessorBlt(_processor!, outputView, 0, 1, _streamArray);
-        LastBltMs = Elapsed(stopwatch);
+        LastBltMs = Elapsed(start);
 
         if (result.Failure)
         {
@@ -823,9 +823,9 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
                 InputSurface = inputView
             };
 
-            var stopwatch = System.Diagnostics.Stopwatch.GetTimestamp();
+            var start = System.Diagnostics.Stopwatch.GetTimestamp();
             var result = _videoContext.VideoProcessorBlt(_processor, GetOrCreateBorrowedView(output), 0, 1, _scaleStreamArray);
-            scaleMs = Elapsed(stopwatch);
+            scaleMs = Elapsed(start);
 
             if (result.Failure)
             {
@@ -865,14 +865,14 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
             : (uint)VideoProcessorNominalRange.Range_16_235;
         // In Auto, heights above 576, the tallest standard-definition height, use BT.709 (matrix
         // 1). Everything else uses BT.601 (matrix 0).
-        var yuvMatrix = (_colorMatrix == ColorMatrixMode.Bt709)
+        var useBt709 = (_colorMatrix == ColorMatrixMode.Bt709)
                      || (_colorMatrix == ColorMatrixMode.Auto && _height > 576);
 
         var inputColorSpace = new VideoProcessorColorSpace
         {
             Usage = 0,
             RGB_Range = 0,
-            YCbCr_Matrix = yuvMatrix ? (uint)1 : 0,
+            YCbCr_Matrix = useBt709 ? (uint)1 : 0,
             YCbCr_xvYCC = 0,
             Nominal_Range = nominalRange,
         };
@@ -988,7 +988,7 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
         _displayEnumerator?.Dispose();
         _displayEnumerator = null;
         _displayWarned = false;
-        _filterRangesLogged = false;
+        _filterRangesRead = false;
         DisplayFailure = string.Empty;
 
         // Release cached surface wrappers BEFORE disposing the textures

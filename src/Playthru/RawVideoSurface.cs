@@ -48,7 +48,7 @@ namespace Playthru
         //  The waitable object is what we wait on before drawing a frame.  The chain's maximum
         //  frame latency is set to one.
         // ------------------------------------------------------------------
-        private nint _frameLatency;
+        private nint _frameLatencyWaitable;
         /// <summary>
         /// With this timeout, WaitForRoom returns false and the caller skips the frame instead of
         /// blocking longer.
@@ -203,11 +203,11 @@ namespace Playthru
         {
             // Copied once so a concurrent Dispose clearing the field does not change the handle
             // mid-call.
-            nint frameLatency = _frameLatency;
-            if (frameLatency == nint.Zero) { return true; }
+            nint waitable = _frameLatencyWaitable;
+            if (waitable == nint.Zero) { return true; }
             // A timeout or wait failure returns false and the frame is dropped.
-            try { return WaitForSingleObject(frameLatency, FrameLatencyWaitMs) == WaitObject0; }
-            catch (Exception) { _frameLatency = nint.Zero; return true; }
+            try { return WaitForSingleObject(waitable, FrameLatencyWaitMs) == WaitObject0; }
+            catch (Exception) { _frameLatencyWaitable = nint.Zero; return true; }
         }
 
         public bool Present()
@@ -238,10 +238,10 @@ namespace Playthru
             var chain = _chain;
             var chain3 = _chain3;
             var chain2 = _chain2;
-            var wait = _frameLatency;
+            var wait = _frameLatencyWaitable;
             // Fields are cleared before release so other calls see a disposed surface as having no
             // chain.
-            _chain = null; _chain3 = null; _chain2 = null; _frameLatency = nint.Zero; Device = null;
+            _chain = null; _chain3 = null; _chain2 = null; _frameLatencyWaitable = nint.Zero; Device = null;
 
             // The waitable handle belongs to the caller per DXGI and must be closed explicitly.
             if (wait != nint.Zero) { try { CloseHandle(wait); } catch { } }
@@ -317,9 +317,9 @@ namespace Playthru
                     // One queued frame keeps the picture close to the capture at the cost of
                     // throughput.
                     _chain2.MaximumFrameLatency = 1;
-                    _frameLatency = _chain2.FrameLatencyWaitableObject;
+                    _frameLatencyWaitable = _chain2.FrameLatencyWaitableObject;
                 }
-                catch (Exception) { _frameLatency = nint.Zero; }
+                catch (Exception) { _frameLatencyWaitable = nint.Zero; }
             }
             return true;
         }
