@@ -394,8 +394,7 @@ internal sealed class AmbientPass : IDisposable
 
     private static double MsSince(long startTicks)
     {
-        long now = System.Diagnostics.Stopwatch.GetTimestamp();
-        return (now - startTicks) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+        return (System.Diagnostics.Stopwatch.GetTimestamp() - startTicks) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
     }
 
     private void ReleaseTextures()

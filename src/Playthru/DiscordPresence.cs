@@ -156,8 +156,6 @@ namespace Playthru
 
         private void Run()
         {
-            int delay = ReconnectDelayMs;
-
             while (!_stop)
             {
                 bool opened = OpenPipe();
@@ -167,9 +165,7 @@ namespace Playthru
                 if (_refused)
                 {
                     _status = StatusRefused;
-                    delay = 60000;
-                    WaitBeforeRetry(delay);
-                    delay = ReconnectDelayMs;
+                    WaitBeforeRetry(60000);
                     continue;
                 }
 
@@ -177,8 +173,7 @@ namespace Playthru
                 {
                     // No client running. Wait and look again.
                     _status = StatusWaiting;
-                    WaitBeforeRetry(delay);
-                    delay = ReconnectDelayMs;
+                    WaitBeforeRetry(ReconnectDelayMs);
                     continue;
                 }
 
@@ -201,7 +196,7 @@ namespace Playthru
 
                 if (!_stop)
                 {
-                    WaitBeforeRetry(delay);
+                    WaitBeforeRetry(ReconnectDelayMs);
                 }
             }
 
@@ -222,8 +217,7 @@ namespace Playthru
             // activity shown, so it must be sent at once.
             SendIfNeeded(force: true);
 
-            long start = Environment.TickCount64;
-            _lastPingMs = start;
+            _lastPingMs = Environment.TickCount64;
 
             while (!_stop)
             {
@@ -249,8 +243,7 @@ namespace Playthru
                     // A null reply means the write or the 2 s read failed. The throw is caught in
                     // Run, whose finally clears the activity and drops the pipe before
                     // reconnecting.
-                    string? probe = Exchange(OpcodePing, "{}");
-                    if (probe is null)
+                    if (Exchange(OpcodePing, "{}") is null)
                     {
                         throw new IOException("Discord stopped answering, reconnecting.");
                     }

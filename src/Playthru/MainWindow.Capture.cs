@@ -88,8 +88,7 @@ namespace Playthru
             {
                 try
                 {
-                    var audio = new AudioDeviceSwitcher();
-                    audio.SetDefaultPlaybackDevice(outputDeviceId);
+                    new AudioDeviceSwitcher().SetDefaultPlaybackDevice(outputDeviceId);
                 }
                 catch
                 {
@@ -486,8 +485,7 @@ namespace Playthru
             // switch worked.
             try
             {
-                var audio = new AudioDeviceSwitcher();
-                audio.SetDefaultPlaybackDevice(device.ID);
+                new AudioDeviceSwitcher().SetDefaultPlaybackDevice(device.ID);
             }
             catch
             {

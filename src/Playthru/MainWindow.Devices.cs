@@ -181,8 +181,7 @@ public sealed partial class MainWindow : Window
                     // The source bitmap is disposed on both success and failure, because only the
                     // converted copy is kept.
                     bitmap.Dispose();
-                    var displaced = Interlocked.Exchange(ref _pendingSoftwareFrame, converted);
-                    displaced?.Dispose();
+                    Interlocked.Exchange(ref _pendingSoftwareFrame, converted)?.Dispose();
                 }
                 catch (Exception)
                 {

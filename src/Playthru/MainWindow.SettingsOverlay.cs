@@ -596,12 +596,7 @@ public sealed partial class MainWindow
 
     private void PushDiscordPresence()
     {
-        DiscordPresence? presence = _discordPresence;
-        if (presence == null)
-        {
-            return;
-        }
-        presence.Update(_frameReader != null);
+        _discordPresence?.Update(_frameReader != null);
     }
 
     private string DiscordPresenceText()

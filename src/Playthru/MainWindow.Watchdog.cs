@@ -621,7 +621,7 @@ public sealed partial class MainWindow
         // Each dispose has its own try, so one failure does not skip the rest.
         try
         {
-            (_orbPurple as CanvasBitmap)?.Dispose();
+            _orbPurple?.Dispose();
         }
         catch
         {
@@ -629,7 +629,7 @@ public sealed partial class MainWindow
 
         try
         {
-            (_orbTeal as CanvasBitmap)?.Dispose();
+            _orbTeal?.Dispose();
         }
         catch
         {
@@ -637,7 +637,7 @@ public sealed partial class MainWindow
 
         try
         {
-            (_orbBlue as CanvasBitmap)?.Dispose();
+            _orbBlue?.Dispose();
         }
         catch
         {

@@ -815,9 +815,8 @@ namespace Playthru
                         return false;
                     }
                     Nv12ToBgraConverter converter = _nv12Converter;
-                    var device = converter.Device;
                     CanvasDevice renderDevice = _renderDevice;
-                    if (device == null || renderDevice == null || !converter.Ready)
+                    if (converter.Device == null || renderDevice == null || !converter.Ready)
                     {
                         return false;
                     }

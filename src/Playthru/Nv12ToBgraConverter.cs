@@ -183,7 +183,7 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
         {
             // An amount of exactly zero turns the filter off rather than sending a level. The raw
             // value sent with it is then the range default.
-            _videoContext!.VideoProcessorSetStreamFilter(_displayProcessor!, 0, filter, !(amount == 0), raw);
+            _videoContext!.VideoProcessorSetStreamFilter(_displayProcessor!, 0, filter, amount != 0, raw);
         }
         catch (Exception ex)
         {
@@ -562,8 +562,7 @@ public sealed partial class Nv12ToBgraConverter : IDisposable
             };
 
             var start = System.Diagnostics.Stopwatch.GetTimestamp();
-            var outputView = GetOrCreateBorrowedView(target);
-            var result = _videoContext.VideoProcessorBlt(_processor, outputView, 0, 1, _ambientStreamArray);
+            var result = _videoContext.VideoProcessorBlt(_processor, GetOrCreateBorrowedView(target), 0, 1, _ambientStreamArray);
             blitMs = Elapsed(start);
 
             if (result.Failure)

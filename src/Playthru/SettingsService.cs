@@ -26,8 +26,7 @@ namespace Playthru
                 // default object.
                 if (File.Exists(SettingsPath))
                 {
-                    string json = File.ReadAllText(SettingsPath);
-                    var result = JsonSerializer.Deserialize<AppSettings>(json);
+                    var result = JsonSerializer.Deserialize<AppSettings>(File.ReadAllText(SettingsPath));
                     if (result != null)
                         return result;
                 }
